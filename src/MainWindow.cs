@@ -190,7 +190,7 @@ public sealed class MainWindow : Window
     }
 
     /// <summary>The mark on its own.</summary>
-    public static UIElement Logo(double size)
+    public static Image Logo(double size)
     {
         var image = new Image
         {

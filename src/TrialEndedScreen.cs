@@ -6,7 +6,7 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using Binder.Core;
 using Binder.Ui;
-using Binder.Ui.Session;
+using static Binder.Ui.Session;
 using Mint.Client;
 
 namespace Binder;

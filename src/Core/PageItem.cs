@@ -4,10 +4,10 @@ public sealed record PageItem(
     long Id,
     SourceFile? Src,
     int Index,
-    int Rot,
-    double W,
-    double H,
-    string? Image)
+    int Rot = 0,
+    double W = 0,
+    double H = 0,
+    string? Image = null)
 {
     /// <summary>
     /// A page counts as drawn from a source only when it has a source file and no image; when both

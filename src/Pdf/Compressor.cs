@@ -471,7 +471,7 @@ internal static partial class Compressor
         {
             var d = o.D;
             // The keys are copied first so Set can change the dictionary while it is walked.
-            foreach (string k in [.. d.Keys])
+            foreach (string k in d.Keys)
             {
                 var v = d[k];
                 if (v.IsIndirect)

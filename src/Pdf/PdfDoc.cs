@@ -1,3 +1,4 @@
+using F = Binder.Pdf.Pdfium;
 using System.Linq;
 
 namespace Binder.Pdf;
@@ -181,7 +182,7 @@ public sealed class PdfReader : System.IDisposable
             // still lay it out.
             if (_doc == 0 || F.FPDF_GetPageSizeByIndexF(_doc, page, out F.SizeF size) == 0)
                 return (595, 842);
-            return (size.W, size.H);
+            return (size.Width, size.Height);
         }
     }
 

@@ -50,7 +50,7 @@ public sealed class HistoryPage : PageBase
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
-                Kit.Say("Could not save: " + ex.Message, problem: true);
+                Kit.Say("Could not save: " + ex.Message, error: true);
             }
         };
         clear.Click += (_, _) =>
@@ -106,7 +106,7 @@ public sealed class HistoryPage : PageBase
                 // folder itself is opened if it is still there.
                 if (row.Outputs.Count == 1 && File.Exists(row.Outputs[0])) Kit.Reveal(row.Outputs[0]);
                 else if (Directory.Exists(row.Folder)) Kit.OpenPath(row.Folder);
-                else Kit.Say(row.Folder + " is no longer there.", problem: true);
+                else Kit.Say(row.Folder + " is no longer there.", error: true);
             };
             del.Click += (_, _) =>
             {

@@ -138,7 +138,7 @@ public static class PresetRun
             jobs.Add(spec);
         }
 
-        var results = Flow.Run(preset.Name + "…", jobs, quiet: false, owner: owner);
+        var results = Flow.Run(preset.Name + "…", jobs, show: false, owner: owner);
         // When the run yields nothing, or every job was cancelled, no summary is shown, not even
         // the list of left-out files.
         if (results.Count == 0 || results.All(r => r.Cancelled)) return;

@@ -339,6 +339,6 @@ public sealed class SplitPage : PageBase
         }
         if (!Flow.SignedOk(doc.Sources)) return;
         spec.Output = folder;
-        Flow.Run("Splitting…", spec, destination: true);
+        Flow.Run("Splitting…", spec, show: true);
     }
 }

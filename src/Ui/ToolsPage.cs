@@ -144,7 +144,7 @@ namespace Binder.Ui
             if (folder == null) return;
             var spec = Work.Job(doc, "Export as pictures", null);
             spec.Kind = "images"; spec.Images = Images(); spec.Output = folder;
-            Flow.Run("Exporting pictures…", spec, asking: true);
+            Flow.Run("Exporting pictures…", spec, show: true);
         }
 
         private void Properties(bool strip)
@@ -158,7 +158,7 @@ namespace Binder.Ui
                 : new MetaSpec { Title = _title.Text.Trim(), Author = _author.Text.Trim(), Subject = _subject.Text.Trim(), Keywords = _keywords.Text.Trim() };
             // Cancelling the save dialog ends the step before anything runs.
             if (!Flow.AskSave(spec, doc, strip ? "no metadata" : "properties")) return;
-            var result = Flow.Run(strip ? "Removing metadata…" : "Saving…", spec, asking: true);
+            var result = Flow.Run(strip ? "Removing metadata…" : "Saving…", spec, show: true);
             // The result goes back to the workspace, which may put the new file in place of the
             // document.
             WorkspacePage.AfterReplace(doc, spec, result);
@@ -196,7 +196,7 @@ namespace Binder.Ui
             var job = Work.Job(doc, "Add page numbers", null);
             job.Numbers = spec;
             if (!Flow.AskSave(job, doc, "numbered")) return;
-            var result = Flow.Run("Adding page numbers…", job, asking: true);
+            var result = Flow.Run("Adding page numbers…", job, show: true);
             WorkspacePage.AfterReplace(doc, job, result);
         }
 
@@ -222,7 +222,7 @@ namespace Binder.Ui
             var job = Work.Job(doc, "Add watermark", null);
             job.Watermark = spec;
             if (!Flow.AskSave(job, doc, "watermarked")) return;
-            var result = Flow.Run("Adding the watermark…", job, asking: true);
+            var result = Flow.Run("Adding the watermark…", job, show: true);
             WorkspacePage.AfterReplace(doc, job, result);
         }
     }

@@ -307,9 +307,9 @@ public sealed class WorkspacePage : PageBase
         // as a copy.
         if (!doc.Untouched && !Flow.SignedOk(doc.Sources)) return;
 
-        var spec = Work.Job(doc, verb: "Save");
+        var spec = Work.Job(doc, action: "Save");
         if (!Flow.AskSave(spec, doc, doc.Origin == null ? "" : doc.Untouched ? "copy" : "edited")) return;
-        var result = Flow.Run("Saving…", spec, careful: true);
+        var result = Flow.Run("Saving…", spec, show: true);
         AfterReplace(doc, spec, result);
     }
 
@@ -593,7 +593,7 @@ public sealed class WorkspacePage : PageBase
         // which becomes 0.
         next = Math.Clamp(next, 0, doc.Pages.Count - 1);
         _cursor = next;
-        Work.Click(doc.Id, doc.Pages[next].Id, toggle: false, range: extend);
+        Work.Click(doc.Id, doc.Pages[next].Id, ctrl: false, shift: extend);
         Reveal(doc, next);
     }
 }
