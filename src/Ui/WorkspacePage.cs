@@ -57,6 +57,131 @@ public sealed class WorkspacePage : PageBase
     /// which an index cannot say because the next row may be on screen too.</summary>
     public bool DragAtRowEnd { get; private set; }
 
+    public WorkspacePage()
+    {
+        // The page itself holds the keyboard focus, so Keys sees the shortcuts; the strips do not
+        // take focus and the scroll viewer is kept from taking it on a click.
+        Focusable = true;
+        FocusVisualStyle = null;
+
+        var add = new Button { Content = "Add files…", ToolTip = "Add PDFs or pictures (Ctrl+O)" };
+        add.Click += (_, _) => Browse();
+        _undo = Kit.Ghost("Undo");
+        _undo.ToolTip = "Undo (Ctrl+Z)";
+        _undo.Click += (_, _) => Work.Undo();
+        _redo = Kit.Ghost("Redo");
+        _redo.ToolTip = "Redo (Ctrl+Y)";
+        _redo.Click += (_, _) => Work.Redo();
+        _save = Kit.Ghost("Save as…");
+        _save.ToolTip = "Save the current document as a new file (Ctrl+S)";
+        // Enabled only while a document is open, so CurrentDoc is not null here.
+        _save.Click += (_, _) => Save(Work.CurrentDoc!);
+
+        Button ForSelection(string text, string tip, System.Action act)
+        {
+            var b = Kit.Ghost(text);
+            b.ToolTip = tip;
+            b.Click += (_, _) => Edit(act);
+            _needSelection.Add(b);
+            return b;
+        }
+        var edits = Kit.Inline(4,
+            ForSelection("Turn left", "Turn the selected pages left (Ctrl+L)", () => Work.Rotate(-90)),
+            ForSelection("Turn right", "Turn the selected pages right (Ctrl+R)", () => Work.Rotate(90)),
+            ForSelection("Extract", "Extract the selected pages as a new document (Ctrl+E)", Work.Extract),
+            ForSelection("Delete", "Remove the selected pages from the document (Del)", Work.Delete));
+
+        // The stored size is one SetZoom wrote, already a step of 10; the slider reports back
+        // through SetZoom without moving itself again.
+        ThumbSize = Math.Clamp(Session.Data!.LoadSettings().ThumbSize, 80, 360);
+        _zoom = Kit.Slide(80, 360, ThumbSize, v => SetZoom(v, false), 110);
+        _zoom.ToolTip = "Thumbnail size (Ctrl + or −, Ctrl+wheel)";
+
+        var bar = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
+        var zoom = Kit.Inline(8, Kit.T("Size", 12.5, Kit.Dim), _zoom);
+        DockPanel.SetDock(zoom, Dock.Right);
+        bar.Children.Add(zoom);
+        bar.Children.Add(Kit.Inline(8, add, _undo, _redo, _save, edits));
+
+        _range = Kit.Input(170, "Pages of the current document to select, for example 1-3, 8, 10-; Enter selects them (Ctrl+G)");
+        _range.Tag = "1-3, 8, 10-";
+        _range.KeyDown += (_, e) =>
+        {
+            if (e.Key != Key.Return) return;
+            SelectRange();
+            e.Handled = true;
+        };
+        _selection = Kit.T("", 12.5, Kit.Dim);
+        var pick = Kit.Inline(8, Kit.T("Select pages", 12.5, Kit.Dim), _range, _selection);
+        pick.Margin = new Thickness(0, 0, 0, 12);
+
+        _docs = new StackPanel();
+        _scroll = new ScrollViewer
+        {
+            Content = _docs,
+            // No horizontal scrolling: the strips lay out as many columns as the width allows.
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+            Focusable = false,
+        };
+        // Strips draw only the rows on screen, so every scroll or resize draws them again.
+        _scroll.ScrollChanged += (_, _) => Redraw();
+
+        var addHere = new Button { Content = "Add files…", HorizontalAlignment = HorizontalAlignment.Left };
+        addHere.Click += (_, _) => Browse();
+        _empty = new Border
+        {
+            Child = Kit.Stack(10,
+                Kit.T("Nothing open yet", 18, bold: true),
+                Kit.T("Drop PDF files, JPG or PNG pictures, or whole folders anywhere on this window, or add them here. " +
+                      "Files stay on this PC.", 13, Kit.Dim, wrap: true),
+                addHere),
+            MaxWidth = 480,
+            Padding = new Thickness(28),
+            CornerRadius = new CornerRadius(12),
+            Background = Kit.Panel,
+            BorderBrush = Kit.Line,
+            BorderThickness = new Thickness(1),
+            HorizontalAlignment = HorizontalAlignment.Center,
+            VerticalAlignment = VerticalAlignment.Center,
+        };
+        // The empty panel lies over the list, which has nothing in it while the panel shows.
+        var body = new Grid();
+        body.Children.Add(_scroll);
+        body.Children.Add(_empty);
+
+        var root = new DockPanel();
+        DockPanel.SetDock(bar, Dock.Top);
+        DockPanel.SetDock(pick, Dock.Top);
+        root.Children.Add(bar);
+        root.Children.Add(pick);
+        root.Children.Add(body);
+        Content = root;
+
+        // Runs only during a drag, so a page can be carried to a document off screen; DragTo sets
+        // how far each tick moves, 0 away from the edges.
+        _autoScroll = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(30) };
+        _autoScroll.Tick += (_, _) =>
+        {
+            if (_autoScrollBy != 0) _scroll.ScrollToVerticalOffset(_scroll.VerticalOffset + _autoScrollBy);
+        };
+
+        KeyDown += Keys;
+        // Preview, so the wheel zooms before the scroll viewer would scroll with it.
+        PreviewMouseWheel += (_, e) =>
+        {
+            if (!Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) return;
+            SetZoom(ThumbSize + (e.Delta > 0 ? 20 : -20), true);
+            e.Handled = true;
+        };
+
+        Work.Changed += Rebuild;
+        // The selection is drawn in the strips, so they are drawn again as well as the toolbar.
+        Work.SelectionChanged += () => { ShowState(); Redraw(); };
+        Thumbs.Ready += Redraw;
+        Rebuild();
+    }
+
     public override void Shown() =>
         Dispatcher.BeginInvoke(new System.Func<bool>(Focus), DispatcherPriority.Input);
 
