@@ -18,18 +18,11 @@ public sealed class App : Application
     /// then saved but not shown.</summary>
     public static bool ThemeForced => SystemParameters.HighContrast;
 
-    /// <summary>Puts in the resources the code looks up: the brushes by role name (the styles name
-    /// them, so they follow a theme change), the sidebar's "Nav" style, and the styles of buttons,
-    /// pills, text boxes and drop-down lists.</summary>
+    /// <summary>Puts in the resources the code looks up: the sidebar's "Nav" style, and the styles
+    /// of buttons, pills, text boxes and drop-down lists. Their colours name the theme's roles
+    /// ("Accent", "Fg"…), which Kit.ApplyTheme puts in the resources, so they follow a theme change.</summary>
     public void InitializeComponent()
     {
-        foreach (var (key, brush) in new[]
-                 {
-                     ("Accent", Kit.Accent), ("Fg", Kit.Fg), ("Dim", Kit.Dim), ("Faint", Kit.Faint),
-                     ("Line", Kit.Line), ("Panel", Kit.Panel), ("Panel2", Kit.Panel2), ("Selected", Kit.Selected),
-                 })
-            Resources[key] = brush;
-
         // The main action of a page is a plain Button: filled with the accent.
         var button = Make(typeof(Button), null,
             Set(Control.BackgroundProperty, Res("Accent")), Set(Control.BorderBrushProperty, Res("Accent")),
@@ -170,9 +163,9 @@ public sealed class App : Application
         // The theme is applied before the window is built, so it opens in its colours.
         Kit.ApplyTheme(ThemeForced ? "contrast" : Session.Data.LoadSettings().Theme);
 
-        // What is left of the arguments once --data FOLDER and --preset NAME are taken out are
-        // the files: those Explorer's Send To hands over. Other switches never reach here, or
-        // (--activate without a key) are no file.
+        // Once --data FOLDER and --preset NAME are taken out, the arguments are the files Explorer's
+        // Send To hands over. Program.Main returns before the window for the other switches; a
+        // stray one (--activate without its key) is skipped rather than taken for a file.
         string? preset = null;
         var files = new List<string>();
         for (var i = 0; i < e.Args.Length; i++)
