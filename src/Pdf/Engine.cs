@@ -334,8 +334,9 @@ public static partial class Engine
         }
         using (reader)
         {
-            // PDFium grants every permission once the permissions password has been given.
-            info.OwnerAccess = !info.Encrypted || reader.Permissions == 0xFFFFFFFF;
+            // PDFium grants every permission (bits 3 to 6 and 9 to 12) once the permissions
+            // password has been given.
+            info.OwnerAccess = !info.Encrypted || (reader.Permissions & 0xF3C) == 0xF3C;
             info.Signatures = reader.Signatures;
             info.Attachments = reader.Attachments;
             info.Tagged = reader.Tagged;
