@@ -49,7 +49,7 @@ public sealed class EngineTests : Fresh
     [Fact]
     public void Merging_gives_a_bookmark_per_file_and_a_blank_after_the_odd_one()
     {
-        var docs = new[] { Open(MakePdf("a.pdf", 3)), Open(MakePdf("b.pdf", 2)) };
+        var docs = new[] { Open(MakePdf("a.pdf", 3)), Open(MakePdf("b.pdf", 2, 800, 400)) };
         // As MergePage.Build fills it for every page of each file, with a bookmark per file and a
         // blank page after a file of an odd number of pages.
         var spec = new JobSpec { Action = "Merge", BaseName = "a", Protect = new ProtectSpec { Mode = "remove" } };
@@ -61,6 +61,7 @@ public sealed class EngineTests : Fresh
             spec.Sections.Add(new Section { Title = doc.Name, Start = first, Count = doc.Pages.Count, Doc = spec.Sources.Count - 1 });
             if (doc.Pages.Count % 2 == 1 && doc != docs[^1]) spec.Pages.Add(new PageRef { W = 612, H = 792 });
         }
+        spec.Resize = ResizeSpec.Named("A4");
 
         Run(spec, "merged.pdf");
 
@@ -68,6 +69,8 @@ public sealed class EngineTests : Fresh
         Assert.Equal(["Page 1", "Page 2", "Page 3", "", "Page 1", "Page 2"], Texts(output));
         using var r = PdfReader.Open(output);
         Assert.Equal([new ReadBookmark("a", 0, 0), new ReadBookmark("b", 4, 0)], r.Bookmarks());
+        // Fitted onto A4, the wide pages sideways.
+        Assert.Equal([(595, 842), (595, 842), (842, 595)], new[] { 0, 3, 5 }.Select(i => ((int)Math.Round(r.Size(i).W), (int)Math.Round(r.Size(i).H))));
     }
 
     [Fact]
@@ -158,5 +161,55 @@ public sealed class EngineTests : Fresh
         Assert.Equal(2, info.Pages);
         var source = Work.Source(path, null!, info);
         Assert.Equal(2, source.Reader?.PageCount);
+    }
+
+    [Fact]
+    public void Bookmarks_labels_links_and_tags_follow_the_pages_kept()
+    {
+        string path = Path.Combine(Dir, "rich.pdf");
+        using (var q = Q.Open(MakePdf("plain.pdf", 3)))
+        {
+            var root = q.Root;
+            O To(int page) => q.Array().Add(q.Page(page)).Add(q.Name("/Fit"));
+            var names = q.Array().Add(q.Text("first")).Add(To(0)).Add(q.Text("third")).Add(To(2));
+            root.Set("/Names", q.Dict().Set("/Dests", q.Dict().Set("/Names", names)));
+            root.Set("/PageLabels", q.Parse("<< /Nums [0 << /S /r >> 2 << /S /D >>] >>"));
+            var outlines = q.Parse("<< /Type /Outlines /Count 2 >>").Indirect();
+            var one = q.Parse("<< /Title (One) /Dest (first) >>").Indirect();
+            var three = q.Parse("<< /Title (Three) /A << /S /GoTo /D (third) >> >>").Indirect();
+            one.Set("/Parent", outlines).Set("/Next", three);
+            three.Set("/Parent", outlines).Set("/Prev", one);
+            root.Set("/Outlines", outlines.Set("/First", one).Set("/Last", three));
+            q.Page(1).Set("/Annots", q.Parse("[<< /Type /Annot /Subtype /Link /Rect [0 0 100 100] /Dest (third) >>]"));
+
+            // Each page is one paragraph of the structure tree.
+            var tree = q.Parse("<< /Type /StructTreeRoot >>").Indirect();
+            var kids = q.Array();
+            var nums = q.Array();
+            for (int i = 0; i < 3; i++)
+            {
+                var p = q.Parse("<< /S /P /K 0 >>").Indirect().Set("/P", tree).Set("/Pg", q.Page(i));
+                kids.Add(p);
+                nums.Add(q.Int(i)).Add(q.Array().Add(p));
+                q.Page(i).Set("/StructParents", i);
+                q.Page(i)["/Contents"].Replace(System.Text.Encoding.ASCII.GetBytes($"/P << /MCID 0 >> BDC BT /F1 24 Tf 72 700 Td (Page {i + 1}) Tj ET EMC"));
+            }
+            root.Set("/StructTreeRoot", tree.Set("/K", kids).Set("/ParentTree", q.Dict().Set("/Nums", nums)));
+            q.Write(path, new WriteOptions());
+        }
+        var doc = Open(path);
+        Work.Add([doc]);
+        Work.Select(doc.Id, [0]);
+        Work.Delete();
+
+        string output = Run(Work.Job(Work.CurrentDoc!, "Save"), "kept.pdf").Files[0].Path;
+
+        using var r = PdfReader.Open(output);
+        Assert.Equal([new ReadBookmark("Three", 1, 0)], r.Bookmarks());
+        Assert.Equal(("ii", "1"), (r.Label(0), r.Label(1)));
+        Assert.Equal([new ReadLink(1, false)], r.Links(0));
+        Assert.Equal([("P", "")], r.TagsOn(1));
+        using var written = Q.Open(output);
+        Assert.Equal(2, written.Root["/StructTreeRoot"]["/K"].Count);
     }
 }
