@@ -59,20 +59,20 @@ public static partial class Engine
             if (job.Compress != null)
                 return RunCompress(job, srcs, progress);
 
+            // Read before writing: a source written whole is read afresh after it.
+            var notes = job.Sources.Where((s, i) => srcs[i].Q.Warnings.Count > 0)
+                .Select(s => $"{Path.GetFileName(s.Path)} was damaged; Binder repaired what it could while reading it.").ToList();
             var file = Write(job, srcs, Enumerable.Range(0, job.Pages.Count).ToList(), Scratch(job, "out.pdf"), null,
                 f => progress(f, "Writing the new file…"), CancellationToken.None, out _);
-            var result = new JobResult
+            return new JobResult
             {
                 Ok = true,
                 Message = $"Saved {Path.GetFileName(file.Path)}: {Fmt.Count(file.Pages, "page", "pages")}, {Fmt.Size(file.Bytes)}.",
                 Files = { file },
+                Notes = notes,
                 BytesBefore = BytesBefore(job),
                 BytesAfter = file.Bytes,
             };
-            for (int i = 0; i < srcs.Count; i++)
-                if (srcs[i].Q.Warnings.Count > 0)
-                    result.Notes.Add($"{Path.GetFileName(job.Sources[i].Path)} was damaged; Binder repaired what it could while reading it.");
-            return result;
         }
         finally
         {
@@ -288,12 +288,13 @@ public static partial class Engine
     public static string Friendly(Exception e) => e switch
     {
         PdfException { WrongPassword: true } => "The password is not right for this file.",
-        // qpdf's own errors carry its code; Binder's say what happened already.
+        // qpdf's own errors carry its code and start with the file's path, which is left out.
         PdfException { Code: 1 or 2 or 3 or 5 or 6 or 7 } p when p.Message.Contains(": ") =>
-            "The file is damaged or uses something Binder cannot read (" + p.Message + ").",
+            "The file is damaged or uses something Binder cannot read (" + p.Message[(p.Message.LastIndexOf(": ") + 2)..] + ").",
+        // Binder's own say what happened already.
         PdfException p => p.Message,
         FileNotFoundException or DirectoryNotFoundException => "A file or folder is no longer there: " + e.Message,
-        UnauthorizedAccessException => "Binder is not allowed to write there, or the file is read-only.",
+        UnauthorizedAccessException => "Windows does not let Binder use this file or folder: it may be read-only, or belong to someone else.",
         // 32 and 33 are Windows' sharing and lock violations.
         IOException when (e.HResult & 0xFFFF) is 32 or 33 => "The file is open in another program. Close it there and try again.",
         IOException => e.Message,
@@ -326,10 +327,11 @@ public static partial class Engine
         }
 
         PdfReader reader;
+        string? copy = null;
         try { reader = PdfReader.Open(path, password); }
         catch (PdfException e) when (!e.WrongPassword)
         {
-            reader = PdfReader.Open(RepairedCopy(path, password), password);
+            reader = PdfReader.Open(copy = RepairedCopy(path, password), password);
             info.Repaired = true;
         }
         using (reader)
@@ -346,6 +348,7 @@ public static partial class Engine
             info.Subject = reader.Meta("Subject");
             info.Keywords = reader.Meta("Keywords");
         }
+        if (copy != null) File.Delete(copy);
         return info;
     }
 }

@@ -212,4 +212,27 @@ public sealed class EngineTests : Fresh
         using var written = Q.Open(output);
         Assert.Equal(2, written.Root["/StructTreeRoot"]["/K"].Count);
     }
+
+    [Fact]
+    public void A_job_on_a_file_that_is_not_a_PDF_fails_in_words_naming_it()
+    {
+        string path = Path.Combine(Dir, "notes.pdf");
+        File.WriteAllText(path, "not a PDF at all");
+        var job = new JobSpec { Sources = { new SourceSpec { Path = path } }, Pages = { new PageRef { Doc = 0 } }, Output = Path.Combine(Dir, "out.pdf") };
+
+        var result = Engine.Run(job, (_, _) => { });
+
+        Assert.False(result.Ok);
+        Assert.Equal("notes.pdf: The file is damaged or uses something Binder cannot read (unable to find trailer dictionary while recovering damaged file).", result.Message);
+        Assert.False(File.Exists(job.Output));
+    }
+
+    [Fact]
+    public void A_suggested_name_is_safe_and_not_taken()
+    {
+        var doc = new Doc(1, "Q1: plans/costs?", [], null, Dir);
+        File.WriteAllText(Path.Combine(Dir, "Q1 plans costs - edited.pdf"), "");
+        Assert.Equal(Path.Combine(Dir, "Q1 plans costs - edited (2).pdf"), Work.Suggest(doc, "edited"));
+        Assert.Equal(Path.Combine(Dir, "document.pdf"), Work.Suggest(doc with { Name = "..." }, ""));
+    }
 }
