@@ -235,4 +235,23 @@ public sealed class EngineTests : Fresh
         Assert.Equal(Path.Combine(Dir, "Q1 plans costs - edited (2).pdf"), Work.Suggest(doc, "edited"));
         Assert.Equal(Path.Combine(Dir, "document.pdf"), Work.Suggest(doc with { Name = "..." }, ""));
     }
+
+    [Fact]
+    public void A_source_written_whole_serves_a_second_write_unchanged()
+    {
+        // Compression writes the same sources once per rung; the turn must not add up.
+        var doc = Open(MakePdf("a.pdf", 2));
+        Work.Add([doc]);
+        Work.Select(doc.Id, [0]);
+        Work.Rotate(90);
+        var job = Work.Job(Work.CurrentDoc!, "Compress");
+        var srcs = Engine.OpenSources(job);
+        foreach (string name in new[] { "one.pdf", "two.pdf" })
+        {
+            Engine.Write(job, srcs, [0, 1], Path.Combine(Dir, name), null, _ => { }, CancellationToken.None, out _);
+            using var r = PdfReader.Open(Path.Combine(Dir, name));
+            Assert.Equal(1, r.Rotation(0));
+        }
+        foreach (var s in srcs) s.Dispose();
+    }
 }
