@@ -145,10 +145,11 @@ internal static partial class Compressor
                         report.Changed++;
                     }
                 }
-                catch (Exception e) when (e is PdfException or NotSupportedException or FileFormatException or ArgumentException
-                    or InvalidOperationException or OverflowException or IOException or System.Runtime.InteropServices.COMException) 
+                catch (Exception e) when (e is PdfException or NotSupportedException or ArgumentException
+                    or InvalidOperationException or OverflowException or IOException or System.Runtime.InteropServices.COMException || Undecodable(e))
                 {
                     // corrupt bytes or a codec that wont take that image: leave this one bytes exactly as they were.
+                    // Where WPF's imaging is missing, Picture cannot load (FileNotFoundException, an IOException) and every picture is left so.
                 }
             report.PictureBytesAfter += after;
             q.Release(mk);
@@ -164,6 +165,11 @@ internal static partial class Compressor
         progress(1);
         return report;
     }
+
+    /// <summary>WPF's error for bytes a codec cannot read. Named in a method of its own, so that
+    /// Run still compiles where WPF's System.IO.Packaging is missing.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static bool Undecodable(Exception e) => e is FileFormatException;
 
     //Colour
     private static int Components(O cs)
