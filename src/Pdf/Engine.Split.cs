@@ -1,12 +1,140 @@
 using System.Globalization;
 using System.Text.RegularExpressions;
+using Binder.Core;
 
 namespace Binder.Pdf;
 
 public static partial class Engine
 {
-    static JobResult RunSplit(JobSpec job, Action<double, string> progress) => throw new NotImplementedException("issue 6");
-    static JobResult RunImages(JobSpec job, Action<double, string> progress) => throw new NotImplementedException("issue 6");
+    /// <summary>A split job: one file for each part, into the folder Output, named from the
+    /// pattern and never over a file that is there. A size split finds its parts by writing
+    /// them.</summary>
+    static JobResult RunSplit(JobSpec job, Action<double, string> progress)
+    {
+        var s = job.Split!;
+        var plan = Plan(job, out string error);
+        if (plan.Count == 0 && s.Mode != "size")
+            return new JobResult { Message = error.Length > 0 ? error : "Nothing to split." };
+        var result = new JobResult();
+        var done = new List<(SplitPart Part, OutFile File)>();
+        var srcs = OpenSources(job);
+        try
+        {
+            if (s.Mode != "size")
+                foreach (var part in plan)
+                {
+                    int k = done.Count;
+                    done.Add((part, Write(job, srcs, part.Pages, Scratch(job, $"part{k + 1}.pdf"), job.Compress,
+                        f => progress((k + f) / plan.Count, $"Part {k + 1} of {plan.Count}"), CancellationToken.None, out _)));
+                }
+            else
+            {
+                // How large a run of pages comes out is only known by writing it. The count starts
+                // from the last part's and doubles while the part fits, then closes in on the most
+                // pages that fit, halving the gap each time.
+                int n = job.Pages.Count, start = 0, guess = 1;
+                var marks = s.Pattern.Contains("{bookmark}") ? Marks(job) : null;
+                while (start < n)
+                {
+                    int left = n - start, fit = 0, over = left + 1, c = guess;
+                    OutFile? best = null;
+                    while (over - fit > 1)
+                    {
+                        var file = Write(job, srcs, Enumerable.Range(start, c).ToList(), Scratch(job, $"part{done.Count + 1}-{c}.pdf"),
+                            job.Compress, _ => { }, CancellationToken.None, out _);
+                        // A single page is kept even when it is over the limit by itself.
+                        if (file.Bytes <= s.MaxBytes || c == 1)
+                        {
+                            if (best is not null) File.Delete(best.Temp);
+                            best = file; fit = c;
+                            if (file.Bytes > s.MaxBytes)
+                            {
+                                over = 2;
+                                result.Notes.Add($"Page {start + 1} is {Fmt.Size(file.Bytes)} by itself, over the limit of {Fmt.Size(s.MaxBytes)}, so it is a part of its own.");
+                            }
+                        }
+                        else { File.Delete(file.Temp); over = c; }
+                        c = over > left ? Math.Min(left, fit * 2) : (fit + over) / 2;
+                    }
+                    done.Add((new SplitPart { Pages = Enumerable.Range(start, fit).ToList(), Bookmark = marks?[start] ?? "" }, best!));
+                    start += fit;
+                    guess = Math.Min(fit, n - start);
+                    progress((double)start / n, $"{Fmt.Count(done.Count, "part", "parts")} written");
+                }
+            }
+        }
+        finally
+        {
+            foreach (var src in srcs) src.Dispose();
+        }
+        var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        for (int k = 0; k < done.Count; k++)
+            done[k].File.Path = Place(taken, job.Output, PartName(s.Pattern, job.BaseName, k + 1, done.Count, done[k].Part), ".pdf");
+        result.Ok = true;
+        result.Files = done.Select(d => d.File).ToList();
+        result.BytesBefore = BytesBefore(job);
+        result.BytesAfter = result.Files.Sum(f => f.Bytes);
+        result.Message = $"Split into {Fmt.Count(done.Count, "file", "files")} in {job.Output}.";
+        return result;
+    }
+
+    /// <summary>An images job: each page drawn at Dpi and saved as a PNG or JPEG picture into
+    /// the folder Output, named from the pattern.</summary>
+    static JobResult RunImages(JobSpec job, Action<double, string> progress)
+    {
+        var im = job.Images!;
+        bool jpg = im.Format == "jpg";
+        // The pages are first written as one file, so turned, blank and picture pages are drawn
+        // as they are arranged.
+        var srcs = OpenSources(job);
+        OutFile all;
+        try
+        {
+            all = Write(job, srcs, Enumerable.Range(0, job.Pages.Count).ToList(), Scratch(job, "pages.pdf"), null,
+                f => progress(0.2 * f, "Preparing the pages"), CancellationToken.None, out _);
+        }
+        finally
+        {
+            foreach (var src in srcs) src.Dispose();
+        }
+        var result = new JobResult { Ok = true };
+        var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        // All the pages of one file in their order are written over that file, keeping its
+        // password; any other file has none.
+        using (var reader = PdfReader.Open(all.Temp, job.Sources.FirstOrDefault()?.Password))
+            for (int i = 0; i < reader.PageCount; i++)
+            {
+                progress(0.2 + 0.8 * i / reader.PageCount, $"Page {i + 1} of {reader.PageCount}");
+                var (w, h) = reader.Size(i);
+                int pw = Math.Max(1, (int)Math.Round(w * im.Dpi / 72)), ph = Math.Max(1, (int)Math.Round(h * im.Dpi / 72));
+                var bgra = reader.Render(i, pw, ph) ?? throw new PdfException($"Page {i + 1} could not be drawn.");
+                // The page is drawn on white, so the picture needs no transparency.
+                var picture = System.Windows.Media.Imaging.BitmapSource.Create(pw, ph, im.Dpi, im.Dpi,
+                    System.Windows.Media.PixelFormats.Bgr32, null, bgra, pw * 4);
+                System.Windows.Media.Imaging.BitmapEncoder encoder = jpg
+                    ? new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = im.Quality }
+                    : new System.Windows.Media.Imaging.PngBitmapEncoder();
+                encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(picture));
+                string ext = jpg ? ".jpg" : ".png", temp = Scratch(job, $"page{i + 1}{ext}");
+                using (var stream = File.Create(temp)) encoder.Save(stream);
+                string name = PartName(im.Pattern, job.BaseName, i + 1, reader.PageCount, new SplitPart { Pages = { i } });
+                result.Files.Add(new OutFile { Temp = temp, Path = Place(taken, job.Output, name, ext), Pages = 1, Bytes = new FileInfo(temp).Length });
+            }
+        File.Delete(all.Temp);
+        result.BytesBefore = BytesBefore(job);
+        result.BytesAfter = result.Files.Sum(f => f.Bytes);
+        result.Message = $"{Fmt.Count(result.Files.Count, "picture", "pictures")} saved in {job.Output}.";
+        return result;
+    }
+
+    /// <summary>A free path in the folder for one of a job's files: not on disk, and not given
+    /// to an earlier file of the same job, which is only put in place once all are written.</summary>
+    static string Place(HashSet<string> taken, string folder, string name, string ext)
+    {
+        string path = Free(Path.Combine(folder, name + ext));
+        for (int i = 2; !taken.Add(path); i++) path = Free(Path.Combine(folder, $"{name} ({i}){ext}"));
+        return path;
+    }
 
     /// <summary>How much of each page of the job is ink, as a fraction, reporting progress as
     /// each page is looked at.</summary>

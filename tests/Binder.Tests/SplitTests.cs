@@ -7,7 +7,7 @@ namespace Binder.Tests;
 public sealed class SplitTests : Fresh
 {
     /// <summary>The document as the workspace holds it.</summary>
-    static Doc Open(string path) => Work.FromFile(Work.Source(path, null!, new DocInfo { Path = path, Pages = PdfReader.Open(path).PageCount }));
+    static Doc Open(string path) => Work.FromFile(Work.Source(path, null!, Engine.Inspect(path, null)));
 
     /// <summary>A split job for the document, as the Split page builds it.</summary>
     static JobSpec Job(Doc doc, SplitSpec split)
@@ -35,6 +35,34 @@ public sealed class SplitTests : Fresh
         q.Root.Set("/Outlines", outlines);
         q.Write(path, new WriteOptions());
         return path;
+    }
+
+    /// <summary>Pages whose content streams carry <paramref name="bytes"/> random bytes each, which
+    /// do not compress, besides the page's number.</summary>
+    string Heavy(string name, int pages, int bytes)
+    {
+        string path = Path.Combine(Dir, name);
+        var random = new Random(6);
+        using var q = Q.Empty();
+        for (int i = 0; i < pages; i++)
+        {
+            var noise = new byte[bytes];
+            random.NextBytes(noise);
+            var page = q.Parse("<< /Type /Page /MediaBox [0 0 612 792] /Resources << /Font << /F1 << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> >> >> >>");
+            var content = q.Stream();
+            content.Replace(System.Text.Encoding.ASCII.GetBytes($"BT /F1 24 Tf 72 700 Td (Page {i + 1}) Tj ET\n%{Convert.ToBase64String(noise)}\n"));
+            page.Set("/Contents", content);
+            q.AddPage(q, page.Indirect());
+        }
+        q.Write(path, new WriteOptions());
+        return path;
+    }
+
+    /// <summary>The text of each page of a written part.</summary>
+    static string Texts(string path)
+    {
+        using var reader = PdfReader.Open(path);
+        return string.Join(", ", Enumerable.Range(0, reader.PageCount).Select(reader.Text));
     }
 
     static string Show(List<SplitPart> parts) =>
@@ -96,5 +124,50 @@ public sealed class SplitTests : Fresh
         Assert.InRange(ink[0], 0.2, 0.4);
         Assert.Equal(0, ink[1]);
         Assert.Equal(new[] { 0.5, 1.0 }, seen);
+    }
+
+    [Theory]
+    [InlineData("{name} {n} {nn} {total} {from} {to} {range} {bookmark}", 12, "Intro", "Report 3 03 12 5 10 5-7, 10 Intro")]
+    [InlineData("{nn} of {total}: {bookmark}", 120, "A/B", "003 of 120 A B")]
+    [InlineData("{bookmark}", 12, "", "part 3")]
+    public void A_part_is_named_from_every_token_of_the_pattern(string pattern, int total, string bookmark, string expected)
+    {
+        var part = new SplitPart { Pages = { 4, 5, 6, 9 }, Bookmark = bookmark };
+        Assert.Equal(expected, Engine.PartName(pattern, "Report", 3, total, part));
+    }
+
+    [Fact]
+    public void A_split_writes_each_part_and_never_over_a_taken_name()
+    {
+        var spec = Job(Open(MakePdf("seven.pdf", 7)), new SplitSpec { Mode = "ranges", Ranges = "1-2, 3-4, 5-" });
+        spec.Output = Path.Combine(Dir, "out");
+        Directory.CreateDirectory(spec.Output);
+        string taken = Path.Combine(spec.Output, "seven - part 2.pdf");
+        File.WriteAllText(taken, "mine");
+
+        var result = Engine.Run(spec, (_, _) => { });
+
+        Assert.True(result.Ok, result.Message);
+        Assert.Equal(new[] { "seven - part 1.pdf", "seven - part 2 (2).pdf", "seven - part 3.pdf" },
+            result.Files.Select(f => Path.GetFileName(f.Path)));
+        Assert.Equal(new[] { "Page 1, Page 2", "Page 3, Page 4", "Page 5, Page 6, Page 7" }, result.Files.Select(f => Texts(f.Path)));
+        Assert.Equal("mine", File.ReadAllText(taken));
+    }
+
+    [Theory]
+    [InlineData(40_000, "2 2 2", 0)]
+    [InlineData(10_000, "1 1 1 1 1 1", 6)]
+    public void A_size_split_keeps_each_part_under_the_limit(long limit, string pages, int notes)
+    {
+        var spec = Job(Open(Heavy("heavy.pdf", 6, 15_000)), new SplitSpec { Mode = "size", MaxBytes = limit });
+        spec.Output = Dir;
+
+        var result = Engine.Run(spec, (_, _) => { });
+
+        Assert.True(result.Ok, result.Message);
+        Assert.Equal(pages, string.Join(" ", result.Files.Select(f => f.Pages)));
+        Assert.All(result.Files.Where(f => f.Pages > 1), f => Assert.InRange(new FileInfo(f.Path).Length, 1, limit));
+        Assert.Equal("Page 1, Page 2, Page 3, Page 4, Page 5, Page 6", string.Join(", ", result.Files.Select(f => Texts(f.Path))));
+        Assert.Equal(notes, result.Notes.Count);
     }
 }
