@@ -99,9 +99,7 @@ public static partial class Engine
         }
         var result = new JobResult { Ok = true };
         var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        // All the pages of one file in their order are written over that file, keeping its
-        // password; any other file has none.
-        using (var reader = PdfReader.Open(all.Temp, job.Sources.FirstOrDefault()?.Password))
+        using (var reader = PdfReader.Open(all.Temp, all.Password))
             for (int i = 0; i < reader.PageCount; i++)
             {
                 progress(0.2 + 0.8 * i / reader.PageCount, $"Page {i + 1} of {reader.PageCount}");

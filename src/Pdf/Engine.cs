@@ -158,7 +158,7 @@ public static partial class Engine
         if (pages != which.Count)
             throw new PdfException($"The new file reads back with {pages} of its {which.Count} pages, so it was not saved.");
         progress(1);
-        return new OutFile { Path = job.Output, Temp = temp, Pages = pages, Bytes = new FileInfo(temp).Length, Password = set ? p!.Open : null };
+        return new OutFile { Path = job.Output, Temp = temp, Pages = pages, Bytes = new FileInfo(temp).Length, Password = password };
     }
 
     /// <summary>Scales every page onto the paper: fitted inside it, centred, keeping its shape;
