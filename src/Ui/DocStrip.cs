@@ -262,12 +262,14 @@ public sealed class DocStrip : FrameworkElement
     protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
     {
         if (!IsMouseCaptured) return;
-        ReleaseMouseCapture();
         if (_board.Dragging) _board.EndDrag(true);
         else if (_pendingClick && _downIndex >= 0 && _downIndex < Doc.Pages.Count)
             Work.Click(Doc.Id, Doc.Pages[_downIndex].Id, false, false);
         _pendingClick = false;
         _downIndex = -1;
+        // Released after the drop: releasing raises LostMouseCapture at once, which would end
+        // the drag as a cancel first.
+        ReleaseMouseCapture();
     }
 
     protected override void OnLostMouseCapture(MouseEventArgs e)

@@ -6,18 +6,38 @@ namespace Binder.Tests;
 [Collection("state")]
 public sealed class WorkTests : Fresh
 {
-    /// <summary>Opens a made PDF into the workspace as the program does, and returns its document.</summary>
-    Doc Open(string name, int pages)
+    /// <summary>Opens a file into the workspace as Flow.Open and AddPaths do: Engine.Inspect, then
+    /// Work.Source, then a document of its pages.</summary>
+    static Doc Add(string path, string? password = null)
     {
-        string path = MakePdf(name, pages, 300, 400);
-        var info = new DocInfo { Path = path, Pages = pages, Bytes = new FileInfo(path).Length };
-        var doc = Work.FromFile(Work.Source(path, null!, info));
+        var doc = Work.FromFile(Work.Source(path, password!, Engine.Inspect(path, password)));
         Work.Add([doc]);
         return doc;
     }
 
+    Doc Open(string name, int pages) => Add(MakePdf(name, pages, 300, 400));
+
     static Doc Now(Doc doc) => Work.Find(doc.Id)!;
     static IEnumerable<long> Ids(Doc doc) => Now(doc).Pages.Select(p => p.Id);
+
+    [Fact]
+    public void A_PDF_opens_a_protected_one_only_with_its_password_and_a_restricted_one_view_only()
+    {
+        var plain = Open("plain.pdf", 2);
+        Assert.Equal(2, plain.Pages.Count);
+        Assert.False(plain.ViewOnly);
+
+        string locked = MakePdf("locked.pdf", 1, options: new WriteOptions { UserPassword = "open", OwnerPassword = "owner" });
+        // Flow.Open asks again on a wrong password, and keeps the one that opened the file.
+        Assert.True(Assert.Throws<PdfException>(() => Engine.Inspect(locked, "wrong")).WrongPassword);
+        var opened = Add(locked, "open");
+        Assert.Equal("open", opened.Origin!.Password);
+        Assert.Equal(1, opened.Origin.Reader?.PageCount);
+
+        // Only a permissions password: it opens without asking, but view-only.
+        var restricted = Add(MakePdf("restricted.pdf", 1, options: new WriteOptions { OwnerPassword = "owner", AllowCopy = false }));
+        Assert.True(restricted.ViewOnly);
+    }
 
     [Fact]
     public void Turning_left_from_0_gives_270_and_undo_and_redo_step_through_it()
