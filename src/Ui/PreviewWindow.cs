@@ -177,8 +177,12 @@ public sealed class PreviewWindow : Window
                     var oriented = quarter == 0 ? (System.Windows.Media.Imaging.BitmapSource)bi
                         : new TransformedBitmap(bi, new RotateTransform(90 * quarter));
                     double s = Math.Min((double)w / oriented.PixelWidth, (double)h / oriented.PixelHeight);
-                    b = new TransformedBitmap(oriented,
-                        new ScaleTransform(s * 96 * dpi / oriented.DpiX, s * 96 * dpi / oriented.DpiY));
+                    // Scaled to its pixels on screen, then given the screen's dpi like the pages
+                    // above: a bitmap shows at its own dpi, which a picture's file sets to anything.
+                    var scaled = new FormatConvertedBitmap(new TransformedBitmap(oriented, new ScaleTransform(s, s)), PixelFormats.Bgra32, null, 0);
+                    var pixels = new byte[scaled.PixelWidth * scaled.PixelHeight * 4];
+                    scaled.CopyPixels(pixels, scaled.PixelWidth * 4, 0);
+                    b = BitmapSource.Create(scaled.PixelWidth, scaled.PixelHeight, 96 * dpi, 96 * dpi, PixelFormats.Bgra32, null, pixels, scaled.PixelWidth * 4);
                 }
                 else
                 {
