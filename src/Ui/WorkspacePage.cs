@@ -448,9 +448,9 @@ public sealed class WorkspacePage : PageBase
         // Only a successful save that wrote exactly one file over an existing one re-points the
         // document; any other result leaves it as it was.
         if (result == null || !result.Ok || !spec.RecycleExisting || result.Files.Count != 1) return;
-        // The password given for the new file takes precedence; without one, the output keeps the
-        // password of the file it came from.
-        string? password = result.Files[0].Password ?? doc.Origin?.Password;
+        // The engine gives each output the password it opens with (none when it opens without),
+        // so the old file's password is not tried: qpdf refuses a wrong one.
+        string? password = result.Files[0].Password;
         try
         {
             // The old source is closed before the output is inspected, since the output may be the
