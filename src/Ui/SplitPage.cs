@@ -202,6 +202,9 @@ public sealed class SplitPage : PageBase
                 f => ((IProgress<double>)progress).Report(f)));
             _ink = result;
             _inkDoc = doc;
+            // Only a scan that worked redraws: Render rewrites _blankFound, which would wipe the
+            // reason a failed one gives.
+            Render();
         }
         catch (Exception ex) when (ex is PdfException or IOException)
         {
@@ -211,7 +214,6 @@ public sealed class SplitPage : PageBase
         // success.
         _looking = false;
         _findBlank.IsEnabled = true;
-        Render();
     }
 
     /// <summary>The parts as they would be written by a job for this document now.</summary>
