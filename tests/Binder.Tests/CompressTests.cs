@@ -18,7 +18,6 @@ public sealed class CompressTests : Fresh
         return result;
     }
 
-    static Doc Open(string path) => Work.FromFile(Work.Source(path, null!, Engine.Inspect(path, null)));
 
     /// <summary>Two pages drawing the same picture, stored as two objects; the first page
     /// carries a thumbnail.</summary>

@@ -11,7 +11,7 @@ public sealed class DressTests : Fresh
     Doc Three(bool turnSecond = false)
     {
         string path = MakePdf("three.pdf", 3, 300, 400);
-        var doc = Work.FromFile(Work.Source(path, null!, Engine.Inspect(path, null)));
+        var doc = Open(path);
         Work.Add([doc]);
         if (turnSecond)
         {

@@ -6,9 +6,6 @@ namespace Binder.Tests;
 [Collection("state")]
 public sealed class EngineTests : Fresh
 {
-    Doc Open(string path, string? password = null) =>
-        Work.FromFile(Work.Source(path, password!, Engine.Inspect(path, password)));
-
     JobResult Run(JobSpec job, string name)
     {
         job.Output = Path.Combine(Dir, name);

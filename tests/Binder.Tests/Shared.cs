@@ -27,6 +27,10 @@ public abstract class Fresh : IDisposable
         try { Directory.Delete(Dir, true); } catch (IOException) { }
     }
 
+    /// <summary>A file made into a document as Flow.Open does it: Engine.Inspect, then Work.Source.</summary>
+    protected static Doc Open(string path, string? password = null) =>
+        Work.FromFile(Work.Source(path, password!, Engine.Inspect(path, password)));
+
     /// <summary>A PDF of <paramref name="pages"/> pages of the given size, each drawing its number.</summary>
     protected string MakePdf(string name, int pages, double w = 612, double h = 792, WriteOptions? options = null)
     {

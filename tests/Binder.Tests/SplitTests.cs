@@ -7,7 +7,6 @@ namespace Binder.Tests;
 public sealed class SplitTests : Fresh
 {
     /// <summary>The document as the workspace holds it.</summary>
-    static Doc Open(string path) => Work.FromFile(Work.Source(path, null!, Engine.Inspect(path, null)));
 
     /// <summary>A split job for the document, as the Split page builds it.</summary>
     static JobSpec Job(Doc doc, SplitSpec split)

@@ -6,11 +6,10 @@ namespace Binder.Tests;
 [Collection("state")]
 public sealed class WorkTests : Fresh
 {
-    /// <summary>Opens a file into the workspace as Flow.Open and AddPaths do: Engine.Inspect, then
-    /// Work.Source, then a document of its pages.</summary>
+    /// <summary>Opens a file into the workspace as AddPaths does.</summary>
     static Doc Add(string path, string? password = null)
     {
-        var doc = Work.FromFile(Work.Source(path, password!, Engine.Inspect(path, password)));
+        var doc = Open(path, password);
         Work.Add([doc]);
         return doc;
     }
