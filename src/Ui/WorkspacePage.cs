@@ -129,22 +129,14 @@ public sealed class WorkspacePage : PageBase
 
         var addHere = new Button { Content = "Add files…", HorizontalAlignment = HorizontalAlignment.Left };
         addHere.Click += (_, _) => Browse();
-        _empty = new Border
-        {
-            Child = Kit.Stack(10,
-                Kit.T("Nothing open yet", 18, bold: true),
-                Kit.T("Drop PDF files, JPG or PNG pictures, or whole folders anywhere on this window, or add them here. " +
-                      "Files stay on this PC.", 13, Kit.Dim, wrap: true),
-                addHere),
-            MaxWidth = 480,
-            Padding = new Thickness(28),
-            CornerRadius = new CornerRadius(12),
-            Background = Kit.Panel,
-            BorderBrush = Kit.Line,
-            BorderThickness = new Thickness(1),
-            HorizontalAlignment = HorizontalAlignment.Center,
-            VerticalAlignment = VerticalAlignment.Center,
-        };
+        _empty = Kit.Card(Kit.Stack(10,
+            Kit.T("Nothing open yet", 18, bold: true),
+            Kit.T("Drop PDF files, JPG or PNG pictures, or whole folders anywhere on this window, or add them here. " +
+                  "Files stay on this PC.", 13, Kit.Dim, wrap: true),
+            addHere), pad: 28);
+        _empty.MaxWidth = 480;
+        _empty.HorizontalAlignment = HorizontalAlignment.Center;
+        _empty.VerticalAlignment = VerticalAlignment.Center;
         // The empty panel lies over the list, which has nothing in it while the panel shows.
         var body = new Grid();
         body.Children.Add(_scroll);
