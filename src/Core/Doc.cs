@@ -183,9 +183,9 @@ public static class Work
         // shift anchor.
         if (Current != docId) { Current = docId; Selected.Clear(); _anchor = 0; }
         var d = Find(docId); if (d == null) return;
-        // Shift with no anchor falls through to ctrl or plain click handling. Shift together with
-        // ctrl adds the range to the selection instead of replacing it.
-        if (shift && _anchor != 0)
+        // Shift with no anchor in this document falls through to ctrl or plain click handling.
+        // Shift together with ctrl adds the range to the selection instead of replacing it.
+        if (shift && d.Pages.Exists(p => p.Id == _anchor))
         {
             int a = d.Pages.FindIndex(p => p.Id == _anchor), b = d.Pages.FindIndex(p => p.Id == pageId);
             if (a >= 0 && b >= 0)

@@ -151,8 +151,9 @@ public static partial class Engine
         }
 
         // A second, independent reader must open the new file and find every page in it. A file
-        // written over its source keeps that source's encryption, and so its password.
-        string? password = set ? p!.Open : inPlace ? job.Sources[job.Pages[which[0]].Doc].Password : null;
+        // written over its source keeps that source's encryption, and so its password, unless the
+        // job removes it.
+        string? password = set ? p!.Open : inPlace && p?.Mode != "remove" ? job.Sources[job.Pages[which[0]].Doc].Password : null;
         int pages;
         using (var back = PdfReader.Open(temp, password)) pages = back.PageCount;
         if (pages != which.Count)

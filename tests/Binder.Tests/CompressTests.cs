@@ -18,7 +18,6 @@ public sealed class CompressTests : Fresh
         return result;
     }
 
-
     /// <summary>Two pages drawing the same picture, stored as two objects; the first page
     /// carries a thumbnail.</summary>
     string TwoPictures()

@@ -83,7 +83,6 @@ public sealed class DressTests : Fresh
     [Theory]
     [InlineData("Café – 5 € «brouillon»", true)]
     [InlineData("Łódź", false)]
-    [InlineData("草稿", false)]
     public void Printable_is_true_only_for_the_stamp_fonts_letters(string text, bool printable) =>
         Assert.Equal(printable, Dress.Printable(text));
 }

@@ -88,7 +88,9 @@ public sealed class EngineTests : Fresh
 
         var unlock = Work.Job(Open(output, "owner"), "Remove protection");
         unlock.Protect = new ProtectSpec { Mode = "remove" };
-        var plain = Engine.Inspect(Run(unlock, "plain.pdf").Files[0].Path, null);
+        var removed = Run(unlock, "plain.pdf").Files[0];
+        Assert.Null(removed.Password);
+        var plain = Engine.Inspect(removed.Path, null);
         Assert.False(plain.Encrypted || plain.OpenPassword);
         Assert.Equal(2, plain.Pages);
     }

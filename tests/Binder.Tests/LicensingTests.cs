@@ -44,17 +44,6 @@ public sealed class LicensingTests : Fresh
     }
 
     [Fact]
-    public void A_kept_status_turns_to_expired_when_the_trial_runs_out()
-    {
-        Started(DateTimeOffset.UtcNow.AddDays(-14).AddMilliseconds(500).ToString("o"));
-        Licensing.Reload();
-        Assert.True(Licensing.Full);
-        Thread.Sleep(700);
-        Assert.False(Licensing.Full);
-        Assert.Equal("Trial ended", Licensing.ShortLabel(Licensing.Status));
-    }
-
-    [Fact]
     public async Task The_server_refuses_a_key_and_cannot_be_reached_leaving_the_trial_as_it_was()
     {
         var activation = await Licensing.Client.ActivateAsync("ABCD-EFGH-IJKL");

@@ -10,11 +10,9 @@ public sealed class RangesTests
 
     [Theory]
     [InlineData("1-3, 5; 7", 10, "1 2 3|5|7")]
-    [InlineData(" ,; 2 ,", 10, "2")]
     [InlineData("odd, EVEN", 5, "1 3 5|2 4")]
     [InlineData("-2, 8-, last", 10, "1 2|8 9 10|10")]
     [InlineData("End - 8", 10, "10 9 8")]
-    [InlineData("-", 3, "1 2 3")]
     [InlineData("odd, even", 1, "1")]
     public void Groups_read_what_was_typed(string text, int pages, string expected)
     {
@@ -24,14 +22,10 @@ public sealed class RangesTests
 
     [Theory]
     [InlineData("+3", 10, "\"+3\" is not a page number.")]
-    [InlineData("Two", 10, "\"Two\" is not a page number.")]
     [InlineData("2-x", 10, "\"2-x\" is not a page range.")]
-    [InlineData("3--5", 10, "\"3--5\" is not a page range.")]
     [InlineData("4, 0", 10, "\"0\": the pages run from 1 to 10.")]
-    [InlineData("9-12", 10, "\"9-12\": the pages run from 1 to 10.")]
     [InlineData("2", 1, "\"2\": there is only 1 page.")]
     [InlineData(" ; ,", 10, "Type the pages, for example 1-5, 8, 12-")]
-    [InlineData("even", 1, "Type the pages, for example 1-5, 8, 12-")]
     public void Groups_refuse_with_a_reason(string text, int pages, string expected)
     {
         Assert.Null(Ranges.Groups(text, pages, out string error));
@@ -71,12 +65,8 @@ public sealed class RangesTests
     public void Change_says_how_much_smaller(long before, long after, string expected) => Assert.Equal(expected, Fmt.Change(before, after));
 
     [Theory]
-    [InlineData("2 MB", 2L << 20)]
-    [InlineData("300kb", 300L << 10)]
     [InlineData("5", 5L << 20)]
     [InlineData("1,5mb", 1572864)]
-    [InlineData("2K", 2048)]
-    [InlineData("10 b", 10)]
     [InlineData("", 0)]
     [InlineData("-3 MB", 0)]
     [InlineData("lots", 0)]

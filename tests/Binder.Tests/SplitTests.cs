@@ -6,8 +6,6 @@ namespace Binder.Tests;
 [Collection("state")]
 public sealed class SplitTests : Fresh
 {
-    /// <summary>The document as the workspace holds it.</summary>
-
     /// <summary>A split job for the document, as the Split page builds it.</summary>
     static JobSpec Job(Doc doc, SplitSpec split)
     {

@@ -133,6 +133,12 @@ public sealed class WorkTests : Fresh
         Assert.Equal(new[] { 0, 0, 1, 2, 2 }, pages.Select(p => p.Index));
         Assert.Equal(5, pages.Select(p => p.Id).Distinct().Count());
         Assert.Equal(new[] { 1, 4 }, Work.SelectedPlaces());
+
+        // An anchor whose page was deleted is no anchor: Shift+click selects just the page clicked.
+        Work.Click(doc.Id, pages[0].Id, ctrl: false, shift: false);
+        Work.Delete();
+        Work.Click(doc.Id, pages[3].Id, ctrl: false, shift: true);
+        Assert.Equal(new[] { 2 }, Work.SelectedPlaces());
     }
 
     [Fact]
