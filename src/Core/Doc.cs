@@ -62,11 +62,12 @@ public static class Work
     {
         path = Path.GetFullPath(path);
         // A cached source is reused only while its byte size and page count match the new read.
-        // Otherwise a new SourceFile replaces it under the same path, and the old one is left as
-        // it was, not closed.
-        return Files.TryGetValue(path, out var held) && held.Info.Bytes == info.Bytes && held.Info.Pages == info.Pages
-            ? held
-            : Files[path] = new SourceFile(path, password, info);
+        // Otherwise a new SourceFile replaces it under the same path, and the old one is closed,
+        // since Clear and CloseFiles no longer reach it; a page still drawn from it opens it again.
+        if (Files.TryGetValue(path, out var held) && held.Info.Bytes == info.Bytes && held.Info.Pages == info.Pages)
+            return held;
+        held?.Close();
+        return Files[path] = new SourceFile(path, password, info);
     }
 
     // --- undo/redo ---

@@ -859,8 +859,12 @@ internal static class Builder
                     foreach (var e in list)
                         for (var x = e; x != null && x != s.StructRoot && keep.Add(x); x = x.Parent) { }
 
+            // With none, the source's pages keep no references into a tree they no longer have
             if (keep.Count == 0)
+            {
+                Untag(dst, refs.Count, i => refs[i].Doc == d);
                 continue;
+            }
 
             // Each kept element of the source and its copy in the new file
             var map = new Dictionary<SElem, O>();

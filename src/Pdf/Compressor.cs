@@ -339,9 +339,10 @@ internal static partial class Compressor
 
         var sm = img["/SMask"];
         // A mask is only resized when the image itself was downsampled, and only once across all
-        // images.
+        // images. A mask that can't be read keeps its size; the picture is rewritten all the same.
         if (dpi < 1 && sm.IsStream && masks.Add(sm.Id))
-            Mask(sm, w, h, nw, nh, dpi);
+            try { Mask(sm, w, h, nw, nh, dpi); }
+            catch (PdfException) { }
         return true;
     }
     /// <summary>Transparency mask, downsampled the same way so it still lines up.. otherwise the edges come out wrong even though nothing visible was changed.</summary>

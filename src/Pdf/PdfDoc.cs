@@ -122,7 +122,7 @@ public sealed class PdfReader : System.IDisposable
             if (file.Length > 4294967295L)
             {
                 file.Dispose();
-                throw new PdfException("Files larger than 4 GB cannot be shown.");
+                throw new PdfException("Files larger than 4 GB cannot be shown.", 5);
             }
 
             return new PdfReader(path, file, password);
@@ -407,7 +407,7 @@ public sealed class PdfReader : System.IDisposable
             if (depth > 40 || list.Count > 200000) return;
 
             nint item = F.FPDFBookmark_GetFirstChild(_doc, parent);
-            while (item != 0)
+            while (item != 0 && list.Count <= 200000)
             {
                 nint dest = F.FPDFBookmark_GetDest(_doc, item);
                 // A bookmark can point at its page either directly or through a go-to action, and

@@ -54,6 +54,7 @@ public sealed class CompressPage : PageBase
     readonly Border _compare;
     readonly StackPanel _pills;
     int _region = 1;
+    int _ticket;
 
     /// <summary>What the compare panel is currently built from, and the file it rendered from, so a click can reuse it instead of running the engine twice.</summary>
     string _tempFile;
@@ -314,6 +315,9 @@ public sealed class CompressPage : PageBase
         var password = _tempPassword;
         var region = _region;
         var index = page - 1;
+        // Each render takes a fresh ticket, so one that finishes after a newer one has started is
+        // dropped instead of overwriting the newer page or region.
+        int ticket = ++_ticket;
         // On a high-DPI screen the preview is rendered at the screen's real pixel density.
         var dpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
 
@@ -367,6 +371,7 @@ public sealed class CompressPage : PageBase
                 return (Bitmap(item.IsSource ? item.Src.Reader?.Render(item.Index, pw, ph, turns, true) : null),
                     Bitmap(reader.Render(index, pw, ph, 0, true)));
             });
+            if (ticket != _ticket) return;
             _before.Source = beforeBmp;
             _after.Source = afterBmp;
         }

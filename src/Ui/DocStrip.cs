@@ -93,7 +93,7 @@ public sealed class DocStrip : FrameworkElement
     {
         (double top, double bottom) = _board.VisibleBand(this);
         dc.DrawRectangle(Brushes.Transparent, null, new Rect(0, 0, ActualWidth, ActualHeight));
-        if (bottom <= top || Doc.Pages.Count == 0) return;
+        if (bottom <= top) return;
 
         // Only rows overlapping the visible band are drawn; first starts at a row boundary.
         int first = Math.Max(0, (int)(top / CellH)) * _cols;

@@ -53,15 +53,16 @@ public sealed class MergePage : PageBase
 
     Binder.Core.MergeOptions Options() => new()
     {
-        FileBookmarks = _fileBookmarks.IsChecked == true, KeepBookmarks = _keepBookmarks.IsChecked == true,
+        FileBookmarks = _fileBookmarks.IsChecked == true, KeepBookmarks = _keepBookmarks.IsEnabled && _keepBookmarks.IsChecked == true,
         BlankAfterOdd = _blankAfterOdd.IsChecked == true, PageSize = _pageSize
     };
 
     void Render()
     {
         _list.Children.Clear();
-        // Reset before the cards are built; the handler on _fileBookmarks only calls Render.
-        _keepBookmarks.IsEnabled = true;
+        // Set before the cards are built; the handler on _fileBookmarks only calls Render. Without
+        // a bookmark for each file there is none to keep the files' own bookmarks beneath.
+        _keepBookmarks.IsEnabled = _fileBookmarks.IsChecked == true;
         ImmutableList<Binder.Core.Doc> docs = Binder.Core.Work.Docs;
         for (int i = 0; i < docs.Count; i++)
         {

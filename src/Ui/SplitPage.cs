@@ -206,7 +206,7 @@ public sealed class SplitPage : PageBase
             // reason a failed one gives.
             Render();
         }
-        catch (Exception ex) when (ex is PdfException or IOException)
+        catch (Exception ex) when (ex is PdfException or IOException or UnauthorizedAccessException)
         {
             _blankFound.Text = "The pages could not be read: " + Engine.Friendly(ex);
         }

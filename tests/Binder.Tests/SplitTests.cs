@@ -15,8 +15,9 @@ public sealed class SplitTests : Fresh
         return spec;
     }
 
-    /// <summary>Seven pages with top-level bookmarks at pages 3 and 6, and one under the first.</summary>
-    string Marked()
+    /// <summary>Seven pages with top-level bookmarks at pages 3 and 6, and one under the first;
+    /// with <paramref name="loop"/>, the last one's next sibling is the first again.</summary>
+    string Marked(bool loop = false)
     {
         string plain = MakePdf("plain.pdf", 7), path = Path.Combine(Dir, "marked.pdf");
         using var q = Q.Open(plain);
@@ -28,6 +29,7 @@ public sealed class SplitTests : Fresh
         var inner = Item(intro, "Inner", 3);
         intro.Set("/Next", end).Set("/First", inner).Set("/Last", inner);
         end.Set("/Prev", intro);
+        if (loop) end.Set("/Next", intro);
         outlines.Set("/First", intro).Set("/Last", end);
         q.Root.Set("/Outlines", outlines);
         q.Write(path, new WriteOptions());
@@ -77,6 +79,13 @@ public sealed class SplitTests : Fresh
         var spec = Job(Open(Marked()), new SplitSpec { Mode = mode, Ranges = "1-2, 3-4, 5-", Every = 3 });
         Assert.Equal(expected, Show(Engine.Plan(spec, out string error)));
         Assert.Equal("", error);
+    }
+
+    [Fact]
+    public void Bookmarks_that_loop_back_still_give_their_parts()
+    {
+        var spec = Job(Open(Marked(loop: true)), new SplitSpec { Mode = "bookmarks" });
+        Assert.Equal("1-2 | 3-5 Intro | 6-7 End", Show(Engine.Plan(spec, out _)));
     }
 
     [Theory]
