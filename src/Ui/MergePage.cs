@@ -53,7 +53,7 @@ public sealed class MergePage : PageBase
 
     Binder.Core.MergeOptions Options() => new()
     {
-        FileBookmarks = _fileBookmarks.IsChecked == true, KeepBookmarks = _keepBookmarks.IsEnabled && _keepBookmarks.IsChecked == true,
+        FileBookmarks = _fileBookmarks.IsChecked == true, KeepBookmarks = _fileBookmarks.IsChecked == true && _keepBookmarks.IsChecked == true,
         BlankAfterOdd = _blankAfterOdd.IsChecked == true, PageSize = _pageSize
     };
 
