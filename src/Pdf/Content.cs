@@ -22,8 +22,8 @@ internal readonly record struct Mx(double A, double B, double C, double D, doubl
 
     /// <summary>
     /// How big a square of unit space comes out, scale only, dropping rotation and shear.
-    /// length (A,B) is the horizontal axis and (C,D) the vertical, so this is the picture's slot 
-    /// on the page in points, the resolution check divides pixels by it.
+    /// The length of (A,B) is the horizontal side and that of (C,D) the vertical, so for a picture this
+    /// is its slot on the page in points, which the resolution check divides the pixels by.
     /// </summary>
     public (double W, double H) UnitSize => (Math.Sqrt(A * A + B * B), Math.Sqrt(C * C + D * D));
 
@@ -44,7 +44,7 @@ internal sealed class ContentUse
     /// Set to false on an unbalanced string or an inline image with no end. The draw list may then
     /// be partial.
     /// </summary>
-    public bool Clean = true;   // we know HOW actually to read.. only then will the caller trust an absence of draws
+    public bool Clean = true;   // the caller trusts an absence of draws only while this is true
 }
 
 /// <summary>
@@ -93,7 +93,7 @@ internal static class Content
                         depth++;
                     else if (data[i] == ')')
                         depth--;
-                if (depth > 0)   // text unbalanced, so we cant work out were the string ends
+                if (depth > 0)   // unbalanced, so where the string ends can't be told
                     r.Clean = false;
                 continue;
             }
