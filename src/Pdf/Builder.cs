@@ -345,8 +345,7 @@ internal static class Builder
                 if (x.Start < 0 || x.Start >= dst.PageCount)
                     continue;
 
-                var out1 = dst.Dict();
-                var bm = out1.Indirect();
+                var bm = dst.Dict().Indirect();
                 bm.Set("/Title", dst.Text(x.Title));
                 // x.Start is a page index in the new file, so the section bookmark shows that page
                 // fitted to the window.
@@ -374,8 +373,7 @@ internal static class Builder
 
         if (tops.Count > 0)
         {
-            var outl = dst.Dict();
-            var root = outl.Indirect();
+            var root = dst.Dict().Indirect();
             root.Set("/Type", "/Outlines");
             root.Set("/Count", Link(root, tops));
 
@@ -384,8 +382,7 @@ internal static class Builder
 
             if (whole && spec.Sections.Count > 0)
             {
-                var cat1 = dst.Root;
-                cat1.Set("/PageMode", "/UseOutlines");
+                cat.Set("/PageMode", "/UseOutlines");
             }
         }
 
@@ -401,8 +398,7 @@ internal static class Builder
             if (!here && kids.Count == 0 && !n.HasAction)
                 return null;
 
-            var d = dst.Dict();
-            var o = d.Indirect();
+            var o = dst.Dict().Indirect();
             o.Set("/Title", Imp(dst, s.Q, n.Item["/Title"]));
 
             if (here)
@@ -541,7 +537,6 @@ internal static class Builder
             // nothing.
             if (dic.IsNull)
             {
-                cat = srcs[d].Q.Root;
                 dic = cat["/Names"]["/Dests"];
                 if (dic.IsNull) continue;
             }
@@ -625,12 +620,11 @@ internal static class Builder
                 {
                     if (!root.TryGetValue(doc, out var head))
                     {
-                        var newhead = dst.Dict();
-                        head = newhead.Indirect();
+                        head = dst.Dict().Indirect();
                         // Heads are named by the source's position in docs, so the first source in
                         // the file gives "file1" and the second "file2".
-                        newhead = head.Set("/T", dst.Text($"file{docs.IndexOf(doc) + 1}"));
-                        newhead.Set("/Kids", dst.Array());
+                        head.Set("/T", dst.Text($"file{docs.IndexOf(doc) + 1}"));
+                        head.Set("/Kids", dst.Array());
                         root.Add(doc, head);
                         roots.Add(head);
                     }
@@ -664,8 +658,7 @@ internal static class Builder
 
                 if (!made)
                 {
-                    var newform = dst.Dict();
-                    form = newform.Indirect();
+                    form = dst.Dict().Indirect();
                     made = true;
 
                     // The keys other than these three come along from the first source
@@ -730,11 +723,11 @@ internal static class Builder
             if (!r.IsSource)
             {
                 // A page not taken from a source gets a plain decimal label
-                var a = nums.Add(dst.Int(k));
+                nums.Add(dst.Int(k));
                 var lab = dst.Dict();
                 // Indexes are 0-based but labels count from 1, so the page at k = 4 is labelled 5,
                 // matching its position in the file.
-                a.Add(lab.Set("/S", "/D").Set("/St", k + 1));
+                nums.Add(lab.Set("/S", "/D").Set("/St", k + 1));
                 // Resetting prev means a source page that follows a blank or picture page always
                 // starts a new range.
                 prev = (-2, -2, -2);
@@ -761,8 +754,7 @@ internal static class Builder
             if (start != 1)
                 lab2.Set("/St", start);
 
-            var a2 = nums.Add(dst.Int(k));
-            a2.Add(lab2);
+            nums.Add(dst.Int(k)).Add(lab2);
             prev = (r.Doc, r.Page, style);
         }
 
@@ -920,8 +912,7 @@ internal static class Builder
                         default:
                             // Nesting deeper than 400 levels is cut off, so a cyclic or very deep
                             // tree can't exhaust the stack.
-                            bool descend = depth < 400 && keep.Contains(k.Elem);
-                            if (descend)
+                            if (depth < 400 && keep.Contains(k.Elem))
                                 kids.Add(CopyElem(k.Elem, node, pgNow, depth + 1));
                             break;
                     }
