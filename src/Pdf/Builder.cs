@@ -38,21 +38,21 @@ internal static class Builder
 
         if (inPlace)
         {
-            var ow = srcs[refs[0].Doc].Q;
+            var own = srcs[refs[0].Doc].Q;
 
             for (int k = 0; k < refs.Count; k++)
             {
                 if (refs[k].Rot % 360 != 0)
                 {
-                    int m = ow.Mark();
-                    Turn(ow.Page(k), refs[k].Rot);
-                    ow.Release(m);
+                    int m = own.Mark();
+                    Turn(own.Page(k), refs[k].Rot);
+                    own.Release(m);
                 }
             }
 
             progress(1);
             // The source's own document is returned, changed in place, instead of a new one.
-            return ow;
+            return own;
         }
 
         var dst = Q.Empty();
@@ -579,7 +579,7 @@ internal static class Builder
         // that fields of different files don't merge
         var seen = new HashSet<int>();
         var byName = new Dictionary<string, int>(StringComparer.Ordinal);
-        var root = new Dictionary<int, O>();
+        var heads = new Dictionary<int, O>();
 
         for (int k = 0; k < refs.Count; k++)
         {
@@ -616,16 +616,16 @@ internal static class Builder
                 // && binds tighter than ||. A field goes under a per-source head either when
                 // another source already took its name, or when this source already has a head. In
                 // the second case all its later top fields follow it there.
-                if (n.Length > 0 && byName.TryGetValue(n, out int who) && who != doc || root.ContainsKey(doc))
+                if (n.Length > 0 && byName.TryGetValue(n, out int who) && who != doc || heads.ContainsKey(doc))
                 {
-                    if (!root.TryGetValue(doc, out var head))
+                    if (!heads.TryGetValue(doc, out var head))
                     {
                         head = dst.Dict().Indirect();
                         // Heads are named by the source's position in docs, so the first source in
                         // the file gives "file1" and the second "file2".
                         head.Set("/T", dst.Text($"file{docs.IndexOf(doc) + 1}"));
                         head.Set("/Kids", dst.Array());
-                        root.Add(doc, head);
+                        heads.Add(doc, head);
                         roots.Add(head);
                     }
 
@@ -767,7 +767,7 @@ internal static class Builder
     /// repeats gets a number.</summary>
     static void Attached(Q dst, IReadOnlyList<Src> srcs, List<int> docs)
     {
-        var arr = new SortedDictionary<string, (Src, O)>(StringComparer.Ordinal);
+        var all = new SortedDictionary<string, (Src, O)>(StringComparer.Ordinal);
 
         foreach (int d in docs)
         {
@@ -784,25 +784,25 @@ internal static class Builder
                 string n = name;
                 // Repeats are numbered starting at 2: "a.pdf", then "a.pdf (2)", then "a.pdf (3)".
                 int k = 2;
-                while (arr.ContainsKey(n))
+                while (all.ContainsKey(n))
                     n = $"{name} ({k++})";
-                arr[n] = (srcs[d], o);
+                all[n] = (srcs[d], o);
             }
         }
 
-        if (arr.Count == 0)
+        if (all.Count == 0)
             return;
 
         int m = dst.Mark();
-        var names1 = dst.Array();
+        var arr = dst.Array();
 
-        foreach ((string name, (var s, var o)) in arr)
+        foreach ((string name, (var s, var o)) in all)
         {
-            names1.Add(dst.Bytes(Encoding.Latin1.GetBytes(name)));
-            names1.Add(Imp(dst, s.Q, o));
+            arr.Add(dst.Bytes(Encoding.Latin1.GetBytes(name)));
+            arr.Add(Imp(dst, s.Q, o));
         }
 
-        Names(dst).Set("/EmbeddedFiles", dst.Dict().Set("/Names", names1).Indirect());
+        Names(dst).Set("/EmbeddedFiles", dst.Dict().Set("/Names", arr).Indirect());
         dst.Release(m);
     }
 
