@@ -713,7 +713,7 @@ internal static class Builder
         int m = dst.Mark();
         var nums = dst.Array();
 
-        // The source, page and style of the previous page
+        // The source, page and label range of the previous page
         (int, int, int) prev = (-2, -2, -2);
 
         for (int k = 0; k < refs.Count; k++)
@@ -735,12 +735,12 @@ internal static class Builder
             }
 
             var s = srcs[r.Doc];
-            var (style, kind, prefix, withPrefix, start) = s.Label(r.Page);
+            var (range, kind, prefix, withPrefix, start) = s.Label(r.Page);
 
             // A page that continues the range of the previous one needs no entry
-            if (prev.Item1 == r.Doc && prev.Item2 + 1 == r.Page && prev.Item3 == style)
+            if (prev.Item1 == r.Doc && prev.Item2 + 1 == r.Page && prev.Item3 == range)
             {
-                prev = (r.Doc, r.Page, style);
+                prev = (r.Doc, r.Page, range);
                 continue;
             }
 
@@ -755,7 +755,7 @@ internal static class Builder
                 lab2.Set("/St", start);
 
             nums.Add(dst.Int(k)).Add(lab2);
-            prev = (r.Doc, r.Page, style);
+            prev = (r.Doc, r.Page, range);
         }
 
         var cat = dst.Root;

@@ -152,7 +152,7 @@ internal sealed class Src : IDisposable
 
     /// <summary>The label of a page: which range it is in (-1 for none), the numbering style, the
     /// prefix, and the number this page has.</summary>
-    public (int Style, string Kind, O Prefix, bool WithPrefix, int Start) Label(int page)
+    public (int Range, string Kind, O Prefix, bool WithPrefix, int Start) Label(int page)
     {
         int at = Labels.FindLastIndex(l => l.From <= page);
         if (at < 0) return (-1, "", Q.Null(), false, 1);
