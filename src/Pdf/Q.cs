@@ -477,8 +477,6 @@ public readonly struct O
     /// decode parms; both are null when not given.</summary>
     public void Replace(byte[] data, string? filter = null, O? parms = null)
     {
-        IntPtr h = P;
-        uint idx = H;
         // An empty body is passed as a one-byte buffer with length 0, as the native call needs a
         // real pointer.
         var body = data.Length == 0 ? new byte[1] : data;
@@ -487,6 +485,6 @@ public readonly struct O
         // parms.
         uint f = filter == null ? Q.Null().H : Q.Name(filter).H;
         uint p = parms == null ? Q.Null().H : parms.GetValueOrDefault().H;
-        N.qpdf_oh_replace_stream_data(h, idx, body, bodyLen, f, p);
+        N.qpdf_oh_replace_stream_data(P, H, body, bodyLen, f, p);
     }
 }
