@@ -262,25 +262,25 @@ public sealed class Q : IDisposable
         {
             // A missing user password becomes empty, and a missing or empty owner password takes
             // the user password instead.
-            var u = o.UserPassword ?? "";
-            var v = string.IsNullOrEmpty(o.OwnerPassword) ? u : o.OwnerPassword;
+            var user = o.UserPassword ?? "";
+            var owner = string.IsNullOrEmpty(o.OwnerPassword) ? user : o.OwnerPassword;
             // AllowCopy and AllowEdit deny only when set to false; null counts as allowed.
-            int x = o.AllowCopy == false ? 0 : 1;
+            int extract = o.AllowCopy == false ? 0 : 1;
             int mod = o.AllowEdit == false ? 0 : 1;
 
             // Revisions 2, 3 and 4 take Latin-1 passwords; any other value, including none, writes
             // revision 6 with UTF-8 passwords.
             if (o.OldRevision == 2)
-                N.qpdf_set_r2_encryption_parameters_insecure(_q, N.Z(u, System.Text.Encoding.Latin1), N.Z(v, System.Text.Encoding.Latin1),
-                    o.Print == Print.None ? 0 : 1, mod, x, mod);
+                N.qpdf_set_r2_encryption_parameters_insecure(_q, N.Z(user, System.Text.Encoding.Latin1), N.Z(owner, System.Text.Encoding.Latin1),
+                    o.Print == Print.None ? 0 : 1, mod, extract, mod);
             else if (o.OldRevision == 3)
-                N.qpdf_set_r3_encryption_parameters_insecure(_q, N.Z(u, System.Text.Encoding.Latin1), N.Z(v, System.Text.Encoding.Latin1),
-                    1, x, mod, mod, mod, mod, (int)o.Print);
+                N.qpdf_set_r3_encryption_parameters_insecure(_q, N.Z(user, System.Text.Encoding.Latin1), N.Z(owner, System.Text.Encoding.Latin1),
+                    1, extract, mod, mod, mod, mod, (int)o.Print);
             else if (o.OldRevision == 4)
-                N.qpdf_set_r4_encryption_parameters_insecure(_q, N.Z(u, System.Text.Encoding.Latin1), N.Z(v, System.Text.Encoding.Latin1),
-                    1, x, mod, mod, mod, mod, (int)o.Print, 1, 1);
+                N.qpdf_set_r4_encryption_parameters_insecure(_q, N.Z(user, System.Text.Encoding.Latin1), N.Z(owner, System.Text.Encoding.Latin1),
+                    1, extract, mod, mod, mod, mod, (int)o.Print, 1, 1);
             else
-                N.qpdf_set_r6_encryption_parameters2(_q, N.Z(u), N.Z(v), 1,
+                N.qpdf_set_r6_encryption_parameters2(_q, N.Z(user), N.Z(owner), 1,
                     o.AllowCopy == false ? 0 : 1, o.AllowEdit == false ? 0 : 1, o.AllowEdit == false ? 0 : 1, o.AllowEdit == false ? 0 : 1,
                     o.AllowEdit == false ? 0 : 1, (int)o.Print, 1);
         }
