@@ -119,7 +119,7 @@ public sealed class PdfReader : System.IDisposable
 
             // FileAccess carries the length as a uint and Read gets positions as uint, so
             // 4294967295 bytes is the most this path can address.
-            if (file.Length > 4294967295L)
+            if (file.Length > uint.MaxValue)
             {
                 file.Dispose();
                 throw new PdfException("Files larger than 4 GB cannot be shown.", 5);
