@@ -418,10 +418,8 @@ public sealed class PdfReader : System.IDisposable
                     if (action != 0) dest = F.FPDFAction_GetDest(_doc, action);
                 }
 
-                // The loop variable is copied so the lambda captures this entry's handle.
-                nint mine = item;
                 list.Add(new ReadBookmark(
-                    Utf16((b, n) => F.FPDFBookmark_GetTitle(mine, b, n)),
+                    Utf16((b, n) => F.FPDFBookmark_GetTitle(item, b, n)),
                     dest == 0 ? -1 : F.FPDFDest_GetDestPageIndex(_doc, dest),
                     depth));
 
