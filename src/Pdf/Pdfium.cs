@@ -55,7 +55,7 @@ internal static class Pdfium
     );
 
     /// <summary>
-    /// Function pointer.
+    /// The file's length and the function that reads blocks of it.
     /// </summary>
     public struct FileAccess
     {
@@ -528,7 +528,7 @@ internal static class Pdfium
     public static extern IntPtr FPDF_StructElement_GetChildAtIndex(IntPtr element, int index);
 
     /// <summary>
-    /// Step 1 of 2 to get the long ALT text of an element in a structure tree.
+    /// Gets the alt text of an element in a structure tree.
     /// </summary>
     /// <param name="element">Element.</param>
     /// <param name="buffer">Array of bytes. COnsider setting to null to obtain length.</param>
