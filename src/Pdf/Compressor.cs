@@ -124,7 +124,7 @@ internal static partial class Compressor
         bool compress = spec.Dpi > 0 || spec.Quality > 0 || spec.Gray;
         // Soft masks already downsampled. A mask shared by several images is shrunk once, for the
         // first image that changes.
-        var forms = new HashSet<int>();
+        var masks = new HashSet<int>();
         int done = 0;
         foreach (var (id, (w, h)) in drawn)
         {
@@ -139,7 +139,7 @@ internal static partial class Compressor
             if (compress)
                 try
                 {
-                    if (Picture(q, img, w, h, spec, forms, out long nlen))
+                    if (Picture(q, img, w, h, spec, masks, out long nlen))
                     {
                         after = nlen;
                         report.Changed++;
