@@ -240,18 +240,18 @@ internal static partial class Compressor
 
         // need to decide on size and quality
         // resolution: only ever lowered, and only when the drawn resolution is more than 20% over the cap
-        double dpi = 1;
+        double scale = 1;
         if (spec.Dpi > 0 && drawnW > 1 && drawnH > 1)
         {
             // Effective dpi is pixels over inches drawn, with 72 pt to the inch. Take the lower
             // axis. Example: 3000 px across 360 pt (5 in) is 600 dpi. With a 150 cap, 600 > 180,
-            // so dpi becomes 0.25.
+            // so scale becomes 0.25.
             double drawn = Math.Min(w / (drawnW / 72), h / (drawnH / 72));   // px across the PAGE, not the file.
             if (drawn > spec.Dpi * 1.2)
-                dpi = spec.Dpi / drawn;
+                scale = spec.Dpi / drawn;
         }
         bool toGray = spec.Gray && comps == 3;
-        bool recode = dpi < 1 || toGray || spec.Quality != 0;
+        bool recode = scale < 1 || toGray || spec.Quality != 0;
         if (!recode)
             return false;
 
@@ -294,11 +294,11 @@ internal static partial class Compressor
 
         // Downsampling
         int nw = w, nh = h;
-        if (dpi < 1)
+        if (scale < 1)
         {
             // Rounding never gives less than 1 px. 3000 × 0.25 becomes 750.
-            nw = Math.Max(1, (int)Math.Round(w * dpi));
-            nh = Math.Max(1, (int)Math.Round(h * dpi));
+            nw = Math.Max(1, (int)Math.Round(w * scale));
+            nh = Math.Max(1, (int)Math.Round(h * scale));
             px = Down(px, w, h, comps, nw, nh);
         }
 
@@ -340,8 +340,8 @@ internal static partial class Compressor
         var sm = img["/SMask"];
         // A mask is only resized when the image itself was downsampled, and only once across all
         // images. A mask that can't be read keeps its size; the picture is rewritten all the same.
-        if (dpi < 1 && sm.IsStream && masks.Add(sm.Id))
-            try { Mask(sm, w, h, nw, nh, dpi); }
+        if (scale < 1 && sm.IsStream && masks.Add(sm.Id))
+            try { Mask(sm, w, h, nw, nh, scale); }
             catch (PdfException) { }
         return true;
     }
