@@ -332,7 +332,7 @@ internal static partial class Compressor
         img.Replace(outBytes, filter);
         // Length and filter come from Replace. Width, height and colour space must be updated to
         // match the new samples.
-        img.Set("/Width", (long)nw).Set("/Height", (long)nh);
+        img.Set("/Width", nw).Set("/Height", nh);
         if (toGray)
             img.Set("/ColorSpace", "/DeviceGray");
         newLength = outBytes.Length;
@@ -368,7 +368,7 @@ internal static partial class Compressor
         using (var z = new ZLibStream(ms, CompressionLevel.SmallestSize, leaveOpen: true))
             z.Write(r, 0, r.Length);
         mask.Replace(ms.ToArray(), "/FlateDecode");
-        mask.Set("/Width", (long)mnw).Set("/Height", (long)mnh);
+        mask.Set("/Width", mnw).Set("/Height", mnh);
     }
 
     /// <summary>Flate suffices if there are few colours in the picture.</summary>
