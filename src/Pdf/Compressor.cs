@@ -148,7 +148,7 @@ internal static partial class Compressor
                 catch (Exception e) when (e is PdfException or NotSupportedException or ArgumentException
                     or InvalidOperationException or OverflowException or IOException or System.Runtime.InteropServices.COMException || Undecodable(e))
                 {
-                    // corrupt bytes or a codec that wont take that image: leave this one bytes exactly as they were.
+                    // Corrupt bytes or a codec that won't take the image: this picture keeps its bytes exactly as they were.
                     // Where WPF's imaging is missing, Picture cannot load (FileNotFoundException, an IOException) and every picture is left so.
                 }
             report.PictureBytesAfter += after;
@@ -255,7 +255,7 @@ internal static partial class Compressor
         if (!recode)
             return false;
 
-        // Decode model since we need it
+        // Decode the samples, since they are needed
         byte[] px;
         if (dct)
         {
@@ -283,7 +283,7 @@ internal static partial class Compressor
                 return false;
         }
 
-        if (toGray)                                                          // JFIF weights, always punched back to integer in the same way.
+        if (toGray)                                                          // JFIF weights, rounded to the nearest integer.
         {
             var g = new byte[w * h];
             for (int i = 0, j = 0; i < g.Length; i++, j += 3)
@@ -345,7 +345,7 @@ internal static partial class Compressor
             catch (PdfException) { }
         return true;
     }
-    /// <summary>Transparency mask, downsampled the same way so it still lines up.. otherwise the edges come out wrong even though nothing visible was changed.</summary>
+    /// <summary>Transparency mask, downsampled by the same factor as its image.</summary>
     private static void Mask(O mask, int w, int h, int nw, int nh, double scale)
     {
         int mw = (int)mask["/Width"].Int();
@@ -398,7 +398,7 @@ internal static partial class Compressor
     /// <summary>Share byte-identical streams of at least 512 bytes: images, embedded font programs and colour profiles.</summary>
     private static int Dedupe(Q q, CancellationToken ct)
     {
-        // Candidates by exact metadata first, bytes only to break the tie. done so if we have 200 jpegs of the same size we still dont read 190 of them.
+        // Candidates are grouped by exact length and dictionary first; bytes are read only to break the tie, so a stream with no match is never read.
         int count = q.MaxId();
         var groups = new Dictionary<string, List<int>>();
         for (int id = 1; id < count; id++)
