@@ -44,7 +44,7 @@ public sealed class Section
     public int Count { get; set; }
 
     /// <summary>
-    /// -1 is the default value for a section's document.
+    /// The source whose own bookmarks go beneath this one; -1 for none.
     /// </summary>
     public int Doc { get; set; } = -1;
 };
@@ -146,7 +146,7 @@ public sealed class ProtectSpec
 
 public sealed class SplitSpec
 {
-    /// <summary>each, count, size or ranges.</summary>
+    /// <summary>each, every, ranges, oddeven, bookmarks, size or blank.</summary>
     public string Mode { get; set; } = "each";
     public int Every { get; set; } = 1;
     public long MaxBytes { get; set; }
@@ -184,7 +184,7 @@ public sealed class JobSpec
 {
     /// <summary>Which action to carry out.</summary>
     public string Action { get; set; } = "Save";
-    // build or split.
+    // build, split or images.
     public string Kind { get; set; } = "build";
     public System.Collections.Generic.List<SourceSpec> Sources { get; set; } = new();
     public System.Collections.Generic.List<PageRef> Pages { get; set; } = new();
@@ -228,7 +228,7 @@ public sealed class JobSpec
         JsonSerializer.Deserialize<JobSpec>(json, Json) ?? new();
 }
 
-/// <summary>One file the step wrote.</summary>
+/// <summary>One file the job wrote.</summary>
 public sealed class OutFile
 {
     public string Path { get; set; } = "";
