@@ -34,7 +34,7 @@ public sealed class PageRef
 
     /// <summary>Whether this page comes from the source list (as opposed to a picture on the page).</summary>
     [JsonIgnore] public bool IsSource => Doc >= 0 && Image == null;
-};
+}
 
 /// <summary>A bookmark for the merged file, pointing at a place in its list of pages.</summary>
 public sealed class Section
@@ -47,7 +47,7 @@ public sealed class Section
     /// The source whose own bookmarks go beneath this one; -1 for none.
     /// </summary>
     public int Doc { get; set; } = -1;
-};
+}
 
 public sealed class ResizeSpec
 {
