@@ -81,8 +81,7 @@ public static class Ranges
         error = "";
         // Blank text gives every page; duplicates from overlapping groups are kept, not merged.
         if (string.IsNullOrWhiteSpace(text)) return Enumerable.Range(0, pageCount).ToList();
-        var g = Groups(text, pageCount, out error);
-        return g?.SelectMany(g => g).ToList();
+        return Groups(text, pageCount, out error)?.SelectMany(g => g).ToList();
     }
 
     /// <summary>Pages as a short list, for example "1, 3-5, 9".</summary>
