@@ -28,8 +28,7 @@ public static class Ranges
             }
             else
             {
-                // The dash search starts at position 1 so a leading dash is not taken as the
-                // separator; a leading dash is handled on the next line.
+                // The first dash separates the two ends; a leading one leaves the start open.
                 int dash = s.IndexOf('-', s.StartsWith('-') ? 0 : 1);
                 if (s.StartsWith('-')) dash = 0;   // "-2" means "from the start"
 
@@ -74,7 +73,7 @@ public static class Ranges
         return int.TryParse(s, NumberStyles.None, CultureInfo.InvariantCulture, out n);
     }
 
-    /// <summary>Every page once, in the order wanted. Null on a syntax error.
+    /// <summary>The pages of all the groups, in the order typed. Null on a syntax error.
     /// Blank means all of them.</summary>
     public static List<int>? Flat(string? text, int pageCount, out string error)
     {
