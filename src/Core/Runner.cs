@@ -71,7 +71,7 @@ public static class Runner
         {
             // Killing the whole process tree ends the read loop below; the stream reads take no
             // token, so cancellation reaches them only through this kill.
-            using var stop = ct.Register(() => { try { child.Kill(true); } catch (Exception) when (true) { } });
+            using var stop = ct.Register(() => { try { child.Kill(true); } catch (Exception) { } });
             // Standard error is drained alongside standard output so that neither pipe can fill up
             // and stall the worker.
             var errors = child.StandardError.ReadToEndAsync(CancellationToken.None);
