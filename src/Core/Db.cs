@@ -193,14 +193,14 @@ public sealed class Db : IDisposable
         // Options already had their passwords removed when they were saved, so the file carries
         // none.
         var all = Presets().Select(p => new PresetFile(p.Name, p.Options)).ToList();
-        var written = System.Text.Json.JsonSerializer.Serialize(
+        var json = System.Text.Json.JsonSerializer.Serialize(
             new PresetBundle("binder-presets", 1, all),
             new System.Text.Json.JsonSerializerOptions
             {
                 WriteIndented = true,
                 DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
             });
-        File.WriteAllText(file, written, new System.Text.UTF8Encoding(false));
+        File.WriteAllText(file, json, new System.Text.UTF8Encoding(false));
         return all.Count;
     }
 
