@@ -258,7 +258,7 @@ public static class Work
             insert.Add(p);
             // Each copy is placed right after its original and gets a new id, and the copies
             // become the new selection.
-            if (Selected.Contains(p.Id)) { var x = p with { Id = NewId() }; insert.Add(x); newIds.Add(x.Id); }
+            if (Selected.Contains(p.Id)) { var copy = p with { Id = NewId() }; insert.Add(copy); newIds.Add(copy.Id); }
         }
         Selected.Clear(); foreach (var id in newIds) Selected.Add(id);
         Replace(d, insert.ToImmutableList());
