@@ -42,17 +42,17 @@ public sealed class PreviewWindow : Window
 
         var prev = Kit.Ghost("‹  Previous");
         var next = Kit.Ghost("Next  ›");
-        var zin = Kit.Ghost("−");
-        var zout = Kit.Ghost("+");
+        var zoomOut = Kit.Ghost("−");
+        var zoomIn = Kit.Ghost("+");
         var fit = Kit.Ghost("Fit");
         prev.Click += (_, _) => Go(_at - 1);
         next.Click += (_, _) => Go(_at + 1);
-        zin.Click += (_, _) => Zoom(_zoom / 1.25);
-        zout.Click += (_, _) => Zoom(_zoom * 1.25);
+        zoomOut.Click += (_, _) => Zoom(_zoom / 1.25);
+        zoomIn.Click += (_, _) => Zoom(_zoom * 1.25);
         fit.Click += (_, _) => Zoom(1);
 
         var dock = new DockPanel { Margin = new Thickness(16, 12, 16, 10) };
-        var zooms = Kit.Inline(8, zin, fit, zout);
+        var zooms = Kit.Inline(8, zoomOut, fit, zoomIn);
         System.Windows.Controls.DockPanel.SetDock(zooms, Dock.Right);
         dock.Children.Add(zooms);
         dock.Children.Add(Kit.Inline(8, prev, next, _where));
