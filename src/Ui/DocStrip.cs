@@ -73,13 +73,13 @@ public sealed class DocStrip : FrameworkElement
     {
         // The row is clamped to the last occupied row, so a point below the grid maps into that
         // row.
-        int rows = Math.Clamp((int)(p.Y / CellH), 0, Math.Max(0, (Doc.Pages.Count - 1) / _cols));
+        int row = Math.Clamp((int)(p.Y / CellH), 0, Math.Max(0, (Doc.Pages.Count - 1) / _cols));
         // Adding half a cell rounds to the nearer cell edge; col may equal _cols, meaning after
         // the row's last cell.
         int col = Math.Clamp((int)((p.X + CellW / 2) / CellW), 0, _cols);
         // With 5 columns and 7 pages, a point past the end of row 1 gives 5 + 5 = 10, clamped to
         // 7.
-        return Math.Clamp(rows * _cols + col, 0, Doc.Pages.Count);
+        return Math.Clamp(row * _cols + col, 0, Doc.Pages.Count);
     }
 
     /// <summary>
