@@ -146,7 +146,7 @@ namespace Binder.Ui
             return item.Src?.Reader?.Size(item.Index) ?? (595.276, 841.89);
         }
 
-        /// <summary>Call when a document goes away; everything it had is asked for again otherwise.</summary>
+        /// <summary>Call when cached pictures may be out of date (a file rewritten, or reopened with a password); every picture is drawn again when next asked for.</summary>
         public static void Forget()
         {
             // Clears the whole cache, not only the entries of one document.
