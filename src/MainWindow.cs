@@ -292,8 +292,8 @@ public sealed class MainWindow : Window
         }
         else
         {
-            // A margin back to the edge of the column, so a scrollbar that appears when a list
-            // has room to speak does not cover the buttons that belong under it.
+            // A margin back to the edge of the column, so a scrollbar that appears when a page
+            // is taller than the view does not cover the page's right edge.
             _scroll.Content = new Border { Child = _current, Padding = new Thickness(0, 0, 12, 26) };
             _scroll.ScrollToTop();
             _scroll.Visibility = Visibility.Visible;
