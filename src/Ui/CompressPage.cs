@@ -223,8 +223,8 @@ public sealed class CompressPage : PageBase
 
     /// <summary>A stamp of what the temporary file was made from, so a later save knows whether it can be reused.</summary>
     string Key(Doc doc)
-        => (doc.GetHashCode()
-        + "|" + System.Text.Json.JsonSerializer.Serialize(Spec())).ToString();
+        => doc.GetHashCode()
+        + "|" + System.Text.Json.JsonSerializer.Serialize(Spec());
 
     JobSpec Job(Doc doc, out string error)
     {
