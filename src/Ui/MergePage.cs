@@ -23,9 +23,9 @@ public sealed class MergePage : PageBase
 
     public MergePage()
     {
-        var go = Kit.Ghost("Save as preset…");
+        var preset = Kit.Ghost("Save as preset…");
         _go.Click += (_, _) => Go();
-        go.Click += (_, _) => Flow.SavePreset(new Binder.Core.PresetOptions { Tool = "merge", Merge = Options() }, "Merge into one PDF");
+        preset.Click += (_, _) => Flow.SavePreset(new Binder.Core.PresetOptions { Tool = "merge", Merge = Options() }, "Merge into one PDF");
         _fileBookmarks.Click += (_, _) => Render();
         var size = Kit.Pills([("Leave pages as they are", 0), ("Scale all to A4", 1), ("Scale all to Letter", 2)], 0,
             v => _pageSize = v switch { 1 => "A4", 2 => "Letter", _ => "" });
@@ -36,7 +36,7 @@ public sealed class MergePage : PageBase
             Kit.Titled("Options", Kit.Stack(6, _fileBookmarks, _keepBookmarks, _blankAfterOdd,
                 new System.Windows.Controls.Border { Height = 4 }, Kit.T("Page size", 12, Kit.Dim, false, false), size,
                 Kit.T("Scaling fits each page inside the paper size, centred, keeping its shape; a wide page goes on the paper sideways.", 12, Kit.Faint, false, true))),
-            Kit.Card(Kit.Stack(10, _summary, _note, Kit.Inline(10, _go, go)), 16));
+            Kit.Card(Kit.Stack(10, _summary, _note, Kit.Inline(10, _go, preset)), 16));
         // Any change to the workspace marks the page stale; it is rebuilt at once only while
         // visible, otherwise Shown rebuilds it when the page is next opened.
         Binder.Core.Work.Changed += () =>
