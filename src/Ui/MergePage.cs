@@ -191,12 +191,12 @@ public sealed class MergePage : PageBase
                     // Each source file is added to spec.Sources once and shared by every page that
                     // reads from it; PageRef.Doc is its position in that list, not the position of
                     // the document in the merge.
-                    if (!index.TryGetValue(page.Src, out int d2)) { index[page.Src] = d2 = spec.Sources.Count; spec.Sources.Add(new Pdf.SourceSpec { Path = page.Src.Path, Password = page.Src.Password }); }
+                    if (!index.TryGetValue(page.Src, out int source)) { index[page.Src] = source = spec.Sources.Count; spec.Sources.Add(new Pdf.SourceSpec { Path = page.Src.Path, Password = page.Src.Password }); }
                     // The section's Doc is the first source met in this file, or -1 when every
                     // page is an image or a blank; with KeepBookmarks, that source's own bookmarks
                     // are the ones to hang beneath the file's bookmark.
-                    if (from < 0) from = d2;
-                    spec.Pages.Add(new Pdf.PageRef { Doc = d2, Page = page.Index, Rot = page.Rot });
+                    if (from < 0) from = source;
+                    spec.Pages.Add(new Pdf.PageRef { Doc = source, Page = page.Index, Rot = page.Rot });
                 }
                 // A blank page after this file takes the size of its last page, as turned.
                 last = Thumbs.SizeOf(page);
