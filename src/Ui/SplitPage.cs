@@ -198,9 +198,8 @@ public sealed class SplitPage : PageBase
             // Progress is created on the UI thread, so its reports are posted back there and can
             // set the text safely from the worker.
             var progress = new Progress<double>(f => _blankFound.Text = $"Looking at the pages… {f * 100:0}%");
-            var result = await Task.Run(() => Engine.Ink(spec,
+            _ink = await Task.Run(() => Engine.Ink(spec,
                 f => ((IProgress<double>)progress).Report(f)));
-            _ink = result;
             _inkDoc = doc;
             // Only a scan that worked redraws: Render rewrites _blankFound, which would wipe the
             // reason a failed one gives.
