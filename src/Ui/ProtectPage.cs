@@ -188,10 +188,10 @@ public sealed class ProtectPage : PageBase
         };
         if (!Flow.AskSave(job, doc, "protected")) return;
 
-        var results = Flow.Run("Protecting…", job, true);
+        var result = Flow.Run("Protecting…", job, true);
         // Passwords are cleared only after a successful run, so a failed or stopped run keeps them
         // for a retry.
-        if (results is { Ok: true }) { _open.Value = _owner.Value = ""; WorkspacePage.AfterReplace(doc, job, results); }
+        if (result is { Ok: true }) { _open.Value = _owner.Value = ""; WorkspacePage.AfterReplace(doc, job, result); }
     }
 
     private void Remove()
@@ -203,9 +203,9 @@ public sealed class ProtectPage : PageBase
         var job = Work.Job(doc, "Remove protection");
         job.Protect = new ProtectSpec { Mode = "remove" };
         if (!Flow.AskSave(job, doc, "unprotected")) return;
-        var results = Flow.Run("Removing protection…", job, true);
+        var result = Flow.Run("Removing protection…", job, true);
         // This runs whatever the outcome, which leaves the handling of failed or missing results
         // to AfterReplace.
-        WorkspacePage.AfterReplace(doc, job, results);
+        WorkspacePage.AfterReplace(doc, job, result);
     }
 }
