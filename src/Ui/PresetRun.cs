@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Windows;
 using Binder.Core;
 using Binder.Pdf;
-using LP = Binder.Pdf.Pictures;
 
 namespace Binder.Ui;
 
@@ -23,7 +22,7 @@ public static class PresetRun
         var files = Flow.Expand(paths).OrderBy(f => f, NaturalComparer.Instance).ToList();
         // Pictures can only be merged in. Every other tool leaves them out without listing them as
         // skipped.
-        if (!merge) files = files.Where(f => !LP.IsPicture(f)).ToList();
+        if (!merge) files = files.Where(f => !Pictures.IsPicture(f)).ToList();
         if (files.Count == 0)
         {
             Dialog.Inform(owner, preset.Name, merge
@@ -36,7 +35,7 @@ public static class PresetRun
         var skipped = new List<string>();
         foreach (var path in files)
         {
-            if (LP.IsPicture(path))
+            if (Pictures.IsPicture(path))
             {
                 try
                 {
