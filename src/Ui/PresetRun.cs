@@ -87,12 +87,12 @@ public static class PresetRun
                 // Any limit on copying, editing or printing makes the typed password an owner
                 // password, so the file opens freely but the limits hold. Without limits, it
                 // becomes a password needed to open the file.
-                var fixedPw = !protect.AllowCopy || !protect.AllowEdit || protect.Print != "full";
+                var asOwner = !protect.AllowCopy || !protect.AllowEdit || protect.Print != "full";
                 protect = new ProtectSpec
                 {
                     Mode = "set",
-                    Open = fixedPw ? null : pw,
-                    Owner = fixedPw ? pw : null,
+                    Open = asOwner ? null : pw,
+                    Owner = asOwner ? pw : null,
                     AllowCopy = protect.AllowCopy,
                     AllowEdit = protect.AllowEdit,
                     Print = protect.Print,
