@@ -128,18 +128,18 @@ public sealed class NameDialog : Dialog
         dialog._name.Text = initial;
         // The warning is re-checked on every keystroke, and once for the initial text before the
         // dialog is shown.
-        dialog._name.TextChanged += (_, _) => dialog.Show_();
+        dialog._name.TextChanged += (_, _) => dialog.ShowWarning();
         body.Children.Add(Kit.T(lead, 13, Kit.Dim));
         body.Children.Add(new Border { Height = 10 });
         body.Children.Add(dialog._name);
         dialog._note.Margin = new Thickness(0, 8, 0, 0);
         body.Children.Add(dialog._note);
-        dialog.Show_();
+        dialog.ShowWarning();
         dialog.Loaded += (_, _) => { dialog._name.Focus(); dialog._name.SelectAll(); };
         return dialog.ShowDialog() == true ? dialog.Value : null;
     }
 
-    private void Show_()
+    private void ShowWarning()
     {
         // An empty name shows no warning, and Accept still blocks it. A warning never blocks
         // confirming.
