@@ -96,11 +96,11 @@ public sealed class HistoryPage : PageBase
                         (row.BytesBefore > 0 && row.Outputs.Count > 0 ? " (" + Fmt.Change(row.BytesBefore, row.BytesAfter) + ")" : "") +
                         (row.Note.Length > 0 ? "  ·  " + row.Note : "");
 
-            var arrow = Kit.Ghost("Open output folder");
+            var openFolder = Kit.Ghost("Open output folder");
             var del = Kit.Icon("\uE711", "Remove this line from the history. No file is touched.");
             // Rows with no stored folder cannot open anything, so the button is greyed out.
-            arrow.IsEnabled = row.Folder.Length > 0;
-            arrow.Click += (_, _) =>
+            openFolder.IsEnabled = row.Folder.Length > 0;
+            openFolder.Click += (_, _) =>
             {
                 // A single output that still exists is revealed in its folder; otherwise the
                 // folder itself is opened if it is still there.
@@ -115,7 +115,7 @@ public sealed class HistoryPage : PageBase
                 Refresh();
             };
 
-            var actions = Kit.Inline(6, arrow, del);
+            var actions = Kit.Inline(6, openFolder, del);
             var dock = new DockPanel();
             // The actions are docked right and added first so the text stack fills the remaining
             // width.
