@@ -101,7 +101,7 @@ public static class Flow
         return true;
     }
 
-    /// <summary>Asks for a folder. Used by Split and by the shell extension.</summary>
+    /// <summary>Asks for a folder. Used by Split and by Tools.</summary>
     public static string? AskFolder(string title, string start)
     {
         // An empty InitialDirectory lets the dialog pick its own start when the suggested folder

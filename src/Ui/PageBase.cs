@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace Binder.Ui;
 
-// A page of the studio. Every page is a UserControl; `Invalidate` marks it stale so the next `Catch`
+// A page of the main window. Every page is a UserControl; `Invalidate` marks it stale so the next `Catch`
 // refreshes it once.
 
 public abstract class PageBase : UserControl

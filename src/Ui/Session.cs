@@ -8,7 +8,7 @@ namespace Binder.Ui;
 public static class Session
 {
     /// <summary>
-    /// Database for folders, inventory, etc.
+    /// The database of settings, presets and history.
     /// </summary>
     public static Db? Data;
 }
