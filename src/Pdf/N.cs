@@ -34,13 +34,6 @@ internal static class N
         return b;
     }
 
-    /// <summary>Frees a buffer the library allocated with malloc and handed over.</summary>
-    public static unsafe void qpdf_oh_free_buffer(ref IntPtr bufp)
-    {
-        NativeMemory.Free((void*)bufp);
-        bufp = IntPtr.Zero;
-    }
-
     [DllImport(L)]
     public static extern IntPtr qpdf_init();
     [DllImport(L)]

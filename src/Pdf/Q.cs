@@ -453,23 +453,23 @@ public readonly struct O
 
     /// <summary>Stream bytes, decoded up to <paramref name="level"/>.
     /// <paramref name="decoded"/> reports whether they were decoded.</summary>
-    public byte[] Data(int level, out bool decoded)
+    public unsafe byte[] Data(int level, out bool decoded)
     {
         Q.Check(N.qpdf_oh_get_stream_data(P, H, level, out int d, out IntPtr p, out nuint len));
         decoded = d != 0;
         var b = new byte[(long)len];
         if (len > 0) System.Runtime.InteropServices.Marshal.Copy(p, b, 0, b.Length);
         // The buffer belongs to the caller after the call and is freed once it is copied.
-        if (p != IntPtr.Zero) N.qpdf_oh_free_buffer(ref p);
+        if (p != IntPtr.Zero) System.Runtime.InteropServices.NativeMemory.Free((void*)p);
         return b;
     }
 
-    public byte[] PageContent()
+    public unsafe byte[] PageContent()
     {
         Q.Check(N.qpdf_oh_get_page_content_data(P, H, out IntPtr p, out nuint len));
         var b = new byte[(long)len];
         if (len > 0) System.Runtime.InteropServices.Marshal.Copy(p, b, 0, b.Length);
-        if (p != IntPtr.Zero) N.qpdf_oh_free_buffer(ref p);
+        if (p != IntPtr.Zero) System.Runtime.InteropServices.NativeMemory.Free((void*)p);
         return b;
     }
 
