@@ -281,8 +281,7 @@ public sealed class Q : IDisposable
                     1, extract, mod, mod, mod, mod, (int)o.Print, 1, 1);
             else
                 N.qpdf_set_r6_encryption_parameters2(_q, N.Z(user), N.Z(owner), 1,
-                    o.AllowCopy == false ? 0 : 1, o.AllowEdit == false ? 0 : 1, o.AllowEdit == false ? 0 : 1, o.AllowEdit == false ? 0 : 1,
-                    o.AllowEdit == false ? 0 : 1, (int)o.Print, 1);
+                    extract, mod, mod, mod, mod, (int)o.Print, 1);
         }
         else if (o.KeepEncryption == false)
         {
